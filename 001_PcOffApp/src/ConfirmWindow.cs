@@ -18,13 +18,13 @@ internal sealed class ConfirmWindow : Window
         CanResize = false; Topmost = true; WindowStartupLocation = WindowStartupLocation.CenterScreen;
         FontFamily = Palette.Font;
         Background = Palette.B(Palette.Surface);
-        Icon = Ui.TrayIcon();
+        Icon = Ui.TrayIcon(PcOff.Core.AgentState.Working);
 
         // Cancel only closes the window, so onYes never runs and the caller gets no callback.
-        var cancel = Ui.Btn(no, accent: false, () => Close());
+        var cancel = Ui.Btn(no, primary: false, () => Close());
         // The window closes before onYes runs, so a callback that opens another dialog does not
         // stack it over this one.
-        var confirm = Ui.Btn(yes, accent: true, () => { Close(); onYes(); });
+        var confirm = Ui.Btn(yes, primary: true, () => { Close(); onYes(); });
         Ui.Arm(confirm);
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
@@ -33,7 +33,7 @@ internal sealed class ConfirmWindow : Window
 
         var body_ = new StackPanel { Spacing = 12, Margin = new Avalonia.Thickness(24, 20) };
         body_.Children.Add(Ui.Text(title, 18, FontWeight.Bold));
-        body_.Children.Add(Ui.Text(body, 14, ink: Palette.B(Palette.Ink2)));
+        body_.Children.Add(Ui.Text(body, 14, fg: Palette.B(Palette.Ink2)));
         body_.Children.Add(buttons);
         Content = body_;
 

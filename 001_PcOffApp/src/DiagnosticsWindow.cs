@@ -55,11 +55,11 @@ internal sealed class DiagnosticsWindow : Window
         root.Children.Add(Ui.Text(lockActuator.IsReal
             ? "⚠ 실제 잠금 모드(PCOFF_REAL_LOCK=1) — 종료 시각이 되면 윈도우가 실제로 잠깁니다."
             : "모의 잠금 모드 — 잠그지 않고 기록만 합니다. 실제 잠금은 PCOFF_REAL_LOCK=1 로 실행할 때만.",
-            13, color: Palette.B(lockActuator.IsReal ? Palette.Danger : Palette.Ink2)));
+            13, fg: Palette.B(lockActuator.IsReal ? Palette.Danger : Palette.Ink2)));
         root.Children.Add(new Border { Background = Palette.B(Palette.Surface2), BorderBrush = Palette.B(Palette.Line),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(12), Child = _status });
         root.Children.Add(buttons);
-        root.Children.Add(Ui.Text($"기록 ({M0Log.FilePath})", 12, color: Palette.B(Palette.Ink2)));
+        root.Children.Add(Ui.Text($"기록 ({M0Log.FilePath})", 12, fg: Palette.B(Palette.Ink2)));
         root.Children.Add(_log);
         Content = new ScrollViewer { Content = root };
 

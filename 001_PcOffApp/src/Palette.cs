@@ -48,7 +48,7 @@ internal static class Palette
     public static string Label(AgentState s) => s switch
     {
         AgentState.Working  => L.T("근무 중", "Working"),
-        AgentState.Notify or AgentState.NoticeWait or AgentState.Warning
+        AgentState.WarningFirst or AgentState.WarningSecond or AgentState.WarningFinal
                             => L.T("곧 퇴근", "Ending soon"),
         AgentState.Locked   => L.T("잠김", "Locked"),
         _                   => s.ToString(),

@@ -38,7 +38,7 @@ internal sealed class SettingsWindow : Window
         Width = W; SizeToContent = SizeToContent.Height; CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         FontFamily = Palette.Font;
-        Icon = Ui.TrayIcon(AgentState.Idle);
+        Icon = Ui.TrayIcon(AgentState.Working);
 
         // These fields are seeded once, here. Later Rebuild calls read them back rather than
         // reloading settings, so unsaved edits survive a language or theme switch.
@@ -62,7 +62,7 @@ internal sealed class SettingsWindow : Window
 
         // ── 머리 ──
         var head = new Grid { ColumnDefinitions = new("*, Auto") };
-        head.Children.Add(Ui.Brand(18, small: false));
+        head.Children.Add(Ui.Brand(18, onLock: false));
         var tag = Ui.Chip("PCOFF " + Ui.EditionName(edition), Palette.Accent, Palette.Surface2);
         tag.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(tag, 1);
@@ -157,7 +157,7 @@ internal sealed class SettingsWindow : Window
             AppSettings.MaxChoices.Select(m => (m, Ui.Span(TimeSpan.FromMinutes(m)))).ToList(),
             _max, v => _max = v, can)));
 
-        panel.Children.Add(Row(L.T("강도", "Strictness"), Ui.Text(L.T("쉬움 · 보통·엄격은 준비 중", "Easy · Medium and Strict are coming"), 13, color: Palette.B(Palette.Ink2))));
+        panel.Children.Add(Row(L.T("강도", "Strictness"), Ui.Text(L.T("쉬움 · 보통·엄격은 준비 중", "Easy · Medium and Strict are coming"), 13, fg: Palette.B(Palette.Ink2))));
 
         var flash = Ui.Text("", 13, FontWeight.SemiBold, Palette.B(Palette.Danger));
         if (!can)
@@ -219,7 +219,7 @@ internal sealed class SettingsWindow : Window
         // exception only appears after Show triggers a Rebuild.
         var list = _h.Settings().Exceptions;
         if (list.Count == 0)
-            panel.Children.Add(Ui.Text(L.T("아직 없음", "None yet"), 13, color: Palette.B(Palette.Ink2)));
+            panel.Children.Add(Ui.Text(L.T("아직 없음", "None yet"), 13, fg: Palette.B(Palette.Ink2)));
 
         foreach (var ex in list)
         {
@@ -362,7 +362,7 @@ internal sealed class SettingsWindow : Window
         var g = new Grid { ColumnDefinitions = new("150, *") };
         var left = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         left.Children.Add(Ui.Text(label, 14, FontWeight.SemiBold));
-        if (hint != null) left.Children.Add(Ui.Text(hint, 11, color: Palette.B(Palette.Off)));
+        if (hint != null) left.Children.Add(Ui.Text(hint, 11, fg: Palette.B(Palette.Off)));
         g.Children.Add(left);
         input.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(input, 1);
@@ -373,7 +373,7 @@ internal sealed class SettingsWindow : Window
     /// <summary>
     /// Hints use the muted Off color at 12pt to sit below the 14pt row labels.
     /// </summary>
-    static TextBlock Hint(string s) => Ui.Text(s, 12, color: Palette.B(Palette.Off));
+    static TextBlock Hint(string s) => Ui.Text(s, 12, fg: Palette.B(Palette.Off));
 
     static Border Note(string s, Color fg, Color bg) => new()
     {

@@ -103,7 +103,7 @@ internal sealed class TrayPopup : Window
         menu.Children.Add(MenuRow(L.T("끝내기", "Quit"), company
             ? L.T("시험판만 — 비즈니스 제품엔 없음", "test build only — not in Business")
             : L.T("자기관리 도구라 허용", "allowed — it's your own tool"), quit));
-        var brand = Ui.Brand(16, small: false);
+        var brand = Ui.Brand(16, onLock: false);
         brand.Margin = new Thickness(10, 8, 10, 6);
         menu.Children.Add(brand);
 

@@ -2,13 +2,6 @@ namespace PcOff.Core;
 
 public sealed record LockResult(bool Requested, string Detail);
 
-public interface ILockActuator
-{
-    /// <summary>IsReal == false 인 모의 구현은 로그만 남기고 Requested: true, Detail: "dry-run" 을 반환한다.</summary>
-    bool IsReal { get; }
-    LockResult Lock(string reason);
-}
-
 /// <summary>
 /// The log delegate receives every lock request, and the PC is never actually locked.
 /// </summary>

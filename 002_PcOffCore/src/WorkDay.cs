@@ -76,7 +76,7 @@ public static class WorkDay
         }
         // A regular end later than the saved one, on the same workday, replaces it.
         var effective = StartOf(regularToday, zone) == dStart && regularToday > saved.EndAt ? regularToday : saved.EndAt;
-        return new(effective > now ? ResumeKind.Running : ResumeKind.Expired, effective);
+        return new(effective > now ? ResumeKind.Schedule : ResumeKind.FinalWarning, effective);
     }
 
     /// <summary>목표 시점이 지났고 기준 시점 이후 업무일이 바뀌었는지.</summary>
