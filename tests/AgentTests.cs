@@ -7,12 +7,20 @@ namespace PcOff.Tests;
 [Collection("disk")]
 public class AgentTests
 {
-    // Monday 2026-12-14, 17:00 in Seoul; the default rule ends the day at 18:00.
-    static readonly DateTimeOffset Start = new(2026, 12, 14, 17, 0, 0, TimeSpan.FromHours(9));
+    // Monday 2026-12-14, 17:00 on this machine; the default rule ends the day at 18:00.
+    internal static readonly DateTimeOffset Start = new(new DateTime(2026, 12, 14, 17, 0, 0, DateTimeKind.Local));
 
-    static (Agent Agent, FakeClock Clock, List<string> Locks) Make(AppSettings? settings = null)
+    /// A first start: no saved day.
+    internal static (Agent Agent, FakeClock Clock, List<string> Locks) Make(AppSettings? settings = null)
     {
-        var clock = new FakeClock(Start);
+        Directory.CreateDirectory(M0Log.Folder);
+        File.Delete(Path.Combine(M0Log.Folder, "today.dat"));
+        return Restart(new FakeClock(Start), settings);
+    }
+
+    /// A start that finds what the last run saved.
+    internal static (Agent Agent, FakeClock Clock, List<string> Locks) Restart(FakeClock clock, AppSettings? settings = null)
+    {
         var locks = new List<string>();
         var agent = new Agent(clock, settings ?? new AppSettings(), new DryRunLockActuator(locks.Add));
         agent.Engine.Tick();

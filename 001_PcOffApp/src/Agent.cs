@@ -42,16 +42,28 @@ internal sealed class Agent
     {
         Settings = settings;
         Actuator = actuator;
-        Engine = new AgentEngine(clock, RegularEnd(clock.Now), settings.Steps);
+        Engine = new AgentEngine(clock, now => (RegularEnd(now), Settings.Steps), "personal", TimeZoneInfo.Local);
         Engine.StateChanged += (_, now) =>
         {
             if (now == AgentState.Locked) LockNow("종료 시각 " + Engine.EndAt.ToString("HH:mm:ss"));
         };
+        Engine.Resume(DayStore.Load());
+    }
+
+    /// ISessionEvents 의 게이팅: 잠금 해제·로그온이면 바로 다시 판정한다.
+    public void OnSession(SessionChange c)
+    {
+        if (c is not (SessionChange.Unlock or SessionChange.Logon)) return;
+        M0Log.Write($"[세션] {c} — 다시 판정");
+        Engine.Tick();
     }
 
     /// 설정의 규칙(주말, 날짜별 예외)으로 정한 다음 종료 시각.
     public DateTimeOffset RegularEnd(DateTimeOffset now) =>
         WorkDay.NextPersonalEnd(now, Settings.End, Settings.LockWeekends, Settings.ExceptionMap);
+
+    /// 오늘은 그만 잠그기(개인판): 다음 업무일 시작(04:00)까지.
+    public void StopToday() => Engine.Stop(WorkDay.NextStart(Engine.Now, Engine.Zone));
 
     public void LockNow(string reason)
     {

@@ -44,6 +44,9 @@ internal sealed class App : Application
         _idle = OperatingSystem.IsWindows() ? new WindowsIdleSource() : new IdleStandIn();
         _agent = new Agent(clock, settings, actuator);
         _overlays = new OverlayHost(_agent);
+        ISessionEvents session = OperatingSystem.IsWindows() ? new WindowsSessionEvents() : new SessionEventsStandIn();
+        // 세션 알림은 다른 스레드에서 온다.
+        session.Changed += c => Dispatcher.UIThread.Post(() => _agent.OnSession(c));
 
         var engine = _agent.Engine;
         _tray = new TrayIcon { Icon = Ui.TrayIcon(AgentState.Working), ToolTipText = "PCOFF" };
@@ -76,7 +79,11 @@ internal sealed class App : Application
         if (_popup is not null) { _popup.Activate(); return; }
         _popup = new TrayPopup(_overlays.Primary, _agent.Engine, _agent.Offer, _agent.Info,
             openWeb: _ => { }, openDiagnostics: OpenDiagnostics, quit: Quit, openExtension: () => { },
-            openSettings: () => { }, openAbout: () => { });
+            openSettings: () => { }, openAbout: () => { },
+            stopToday: _agent.Edition == Edition.Personal ? () => ConfirmWindow.Ask(
+                L.T("오늘은 그만 잠글까요?", "Stop locking today?"),
+                L.T("다음 업무일 04:00 까지 경고도 잠금도 없습니다.", "No warnings and no lock until 04:00 on the next workday."),
+                L.T("그만 잠그기", "Stop locking"), L.T("취소", "Cancel"), _agent.StopToday) : null);
         _popup.Closed += (_, _) => _popup = null;
         _popup.Show();
     }

@@ -15,7 +15,8 @@ internal static class M0Log
 
     /// Read on every access, so the folder follows the user's data home (XDG_DATA_HOME off Windows).
     public static string Folder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCOFF");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "PCOFF");
 
     public static string FilePath => Path.Combine(Folder, "m0.log");
 
