@@ -104,6 +104,109 @@ internal sealed class Agent
                 $"Up to {Settings.ExtPerDay} a day — change it in Settings"));
     }
 
+    /// 서버 주소 — 서버를 모르면 null.
+    public Uri? Server => null;
+
+    /// 곧 퇴근·잠김 중에는 규칙을 바꾸지 않는다.
+    public bool CanEditRules => Engine.Current.State == AgentState.Working;
+
+    /// 설정 창이 쓰는 앱 쪽 동작. 테마 적용·정보 창은 화면 쪽이 넘긴다.
+    public SettingsHost Host(Action<string> applyTheme, Action openAbout) => new(
+        Edition: () => Edition,
+        Settings: () => Settings,
+        CanEditRules: () => CanEditRules,
+        IsDemo: () => IsDemo,
+        CompanyPolicy: () => [],
+        SetLanguage: v =>
+        {
+            Settings.Language = v;
+            Settings.Save();
+            L.En = v == "en";
+        },
+        SetTheme: v =>
+        {
+            Settings.Theme = v;
+            Settings.Save();
+            applyTheme(v);
+        },
+        SaveRules: SaveRules,
+        SetException: SetException,
+        OpenAbout: openAbout,
+        OpenWeb: OpenWeb);
+
+    /// 내 규칙 저장. 저장되면 null, 아니면 창이 빨갛게 보일 말.
+    public string? SaveRules(string end, string warnings, int perDay, int max, bool weekends)
+    {
+        if (!CanEditRules) return L.T("곧 퇴근·잠김 중에는 바꿀 수 없어요", "Not while your workday is ending or locked");
+        if (!TimeOnly.TryParseExact(end.Trim(), "HH:mm", out var endTime))
+            return L.T("퇴근 시각은 18:30 처럼 24시간 형식으로", "Enter the end time like 18:30");
+        var steps = AppSettings.StepsOf(warnings);
+        var next = WorkDay.NextPersonalEnd(Engine.Now, endTime, weekends, Settings.ExceptionMap);
+        var plan = Plan(next, steps);
+        if (plan == RuleChange.TooSoon) return TooSoon(steps);
+        (Settings.EndTime, Settings.Warnings, Settings.ExtPerDay, Settings.ExtMaxMinutes, Settings.LockWeekends) =
+            (end.Trim(), warnings, perDay, max, weekends);
+        Settings.Save();
+        M0Log.Write($"[설정] 내 규칙 저장 — {Settings.DaysLabel} {Settings.EndTime}, 경고 {warnings}, 하루 {perDay}회, 회당 {max}분 ({plan})");
+        // 저장하면 시연 일정은 끝난다.
+        if (IsDemo) ResetDefault();
+        else if (plan == RuleChange.Apply) Engine.MoveEnd(next, steps);
+        return null;
+    }
+
+    /// 날짜별 예외 넣기·빼기. (오류, 저장 안내) — 오늘이면 오늘 종료도 규칙 변경처럼 다시 잡는다.
+    public (string? Error, string? Saved) SetException(DateOnly date, TimeOnly? end, bool remove)
+    {
+        if (!CanEditRules) return (L.T("곧 퇴근·잠김 중에는 바꿀 수 없어요", "Not while your workday is ending or locked"), null);
+        var today = DateOnly.FromDateTime(Engine.Now.DateTime);
+        var key = date.ToString("yyyy-MM-dd");
+        var before = Settings.Exceptions.ToList();
+        Settings.Exceptions.RemoveAll(e => e.Date == key);
+        if (!remove)
+        {
+            if (date < today || date > today.AddDays(AppSettings.ExceptionDaysAhead))
+                return Undo(L.T($"오늘부터 {AppSettings.ExceptionDaysAhead}일 안의 날짜만 고를 수 있어요",
+                    $"Pick a date from today up to {AppSettings.ExceptionDaysAhead} days ahead"));
+            if (Settings.Exceptions.Count >= AppSettings.MaxExceptions)
+                return Undo(L.T($"예외는 {AppSettings.MaxExceptions}개까지예요 — 하나를 빼고 넣어 주세요",
+                    $"Up to {AppSettings.MaxExceptions} exceptions — remove one first"));
+            Settings.Exceptions.Add(new(key, end?.ToString("HH:mm")));
+        }
+        if (date == today && !IsDemo)
+        {
+            var next = RegularEnd(Engine.Now);
+            var plan = Plan(next, Settings.Steps);
+            if (plan == RuleChange.TooSoon) return Undo(TooSoon(Settings.Steps));
+            if (plan == RuleChange.Apply) Engine.MoveEnd(next, Settings.Steps);
+        }
+        Settings.Save();
+        M0Log.Write($"[설정] 예외 {(remove ? "뺌" : "넣음")} {key} {end?.ToString("HH:mm") ?? "잠그지 않음"}");
+        return (null, remove ? L.T($"{date:MM-dd} 예외를 뺐어요.", $"Removed {date:MM-dd}.")
+            : L.T($"{date:MM-dd} 예외를 넣었어요.", $"Added {date:MM-dd}."));
+
+        (string?, string?) Undo(string error)
+        {
+            Settings.Exceptions = before;
+            return (error, null);
+        }
+    }
+
+    private RuleChange Plan(DateTimeOffset next, WarningSteps steps) =>
+        WorkDay.PlanRuleChange(Engine.Now, Engine.EndAt, Engine.BaseEnd, next, steps.First, Engine.StoppedUntil is not null);
+
+    private static string TooSoon(WarningSteps steps) => L.T(
+        $"새 퇴근 시각이 너무 가까워요 — 첫 경고({Ui.Span(steps.First)} 전)를 줄 수 없어요",
+        $"That end is too soon — there's no room for the first warning ({Ui.Span(steps.First)} before)");
+
+    /// 서버의 웹 페이지를 브라우저로 연다. 서버를 모르면 기록만.
+    public void OpenWeb(string path)
+    {
+        if (Server is null) { M0Log.Write($"[웹] 서버 주소를 모름 — {path} 페이지를 열지 않음"); return; }
+        var url = new Uri(Server, path).ToString();
+        M0Log.Write("[웹] " + url);
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+    }
+
     public TrayInfo Info() => new(
         Edition == Edition.Company,
         $"{Settings.DaysLabel} {Settings.EndTime}",

@@ -78,8 +78,8 @@ internal sealed class App : Application
     {
         if (_popup is not null) { _popup.Activate(); return; }
         _popup = new TrayPopup(_overlays.Primary, _agent.Engine, _agent.Offer, _agent.Info,
-            openWeb: _ => { }, openDiagnostics: OpenDiagnostics, quit: Quit, openExtension: () => { },
-            openSettings: () => { }, openAbout: () => { },
+            openWeb: _agent.OpenWeb, openDiagnostics: OpenDiagnostics, quit: Quit, openExtension: () => { },
+            openSettings: () => new SettingsWindow(_agent.Host(ApplyTheme, OpenAbout)).Show(), openAbout: OpenAbout,
             stopToday: _agent.Edition == Edition.Personal ? () => ConfirmWindow.Ask(
                 L.T("오늘은 그만 잠글까요?", "Stop locking today?"),
                 L.T("다음 업무일 04:00 까지 경고도 잠금도 없습니다.", "No warnings and no lock until 04:00 on the next workday."),
@@ -87,6 +87,8 @@ internal sealed class App : Application
         _popup.Closed += (_, _) => _popup = null;
         _popup.Show();
     }
+
+    private void OpenAbout() => new AboutWindow(_agent.Edition).Show();
 
     private void OpenDiagnostics() => new DiagnosticsWindow(_agent.Engine, _idle, _agent.Actuator, _overlays,
         _agent.StartDemo, _agent.ResetDefault,

@@ -11,7 +11,7 @@ internal sealed record SettingsHost(
     Func<IReadOnlyList<(string Day, string Window)>> CompanyPolicy,
     Action<string> SetLanguage,
     Action<string> SetTheme,
-    Func<string, string, int, int, bool, string> SaveRules,
-    Func<DateOnly, TimeOnly?, bool, (string Result, string Message)> SetException,
+    Func<string, string, int, int, bool, string?> SaveRules,
+    Func<DateOnly, TimeOnly?, bool, (string? Result, string? Message)> SetException,
     Action OpenAbout,
     Action<string> OpenWeb);
