@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading.Tasks;
 using PcOff.Core;
 
 namespace PcOff.App;
@@ -38,10 +40,23 @@ internal sealed class Agent
     public Edition Edition { get; } = Edition.Personal;
     public bool IsDemo => Engine.Steps == WarningSteps.Demo;
 
-    public Agent(IClock clock, AppSettings settings, ILockActuator actuator)
+    private readonly IClock _clock;
+    private ClockSync? _lastSync;
+
+    /// 서버 연결 — 없으면 오프라인으로 돈다.
+    public ServerLink? Link { get; }
+    /// 마지막 하트비트로 받은 정책.
+    public AgentPolicy? Policy { get; private set; }
+
+    public Agent(IClock clock, AppSettings settings, ILockActuator actuator, ServerLink? link = null)
     {
         Settings = settings;
         Actuator = actuator;
+        Link = link;
+        _clock = clock;
+        // 같은 부팅 안의 재시작이면 첫 서버 응답 전에도 저장된 보정값을 쓴다.
+        if (clock is ServerSyncedClock synced && ClockStore.Load() is { } anchor)
+            M0Log.Write("[시계] 저장된 서버 기준 " + (synced.Restore(anchor, ClockStore.BootId() ?? "") ? "복원" : "버림(다른 부팅)"));
         Engine = new AgentEngine(clock, now => (RegularEnd(now), Settings.Steps), "personal", TimeZoneInfo.Local);
         Engine.StateChanged += (_, now) =>
         {
@@ -104,8 +119,42 @@ internal sealed class Agent
                 $"Up to {Settings.ExtPerDay} a day — change it in Settings"));
     }
 
+    /// 등록된 기기의 서버, 아니면 PCOFF_SERVER 설정(데모 토큰). 둘 다 없으면 null — 오프라인.
+    public static ServerLink? Connect(DeviceIdentity? device)
+    {
+        if (device is not null) return new ServerLink(new Uri(device.ServerBase), device.Token);
+        var setting = Environment.GetEnvironmentVariable("PCOFF_SERVER");
+        if (string.IsNullOrWhiteSpace(setting)) return null;
+        if (EnrollClient.AllowedServer(setting, out var uri)) return new ServerLink(uri!, null);
+        M0Log.Write("[서버] PCOFF_SERVER 주소를 받지 않음(https 또는 로컬 http 만): " + setting);
+        return null;
+    }
+
+    /// 하트비트: 정책을 받아 두고, 서버 시각으로 시계를 맞춘다. 맞춤이 적용되면 기준을 저장하고 다시 판정한다.
+    public async Task HeartbeatAsync()
+    {
+        if (Link is null) return;
+        var watch = Stopwatch.StartNew();
+        var r = await Link.HeartbeatAsync(Policy?.Version ?? 0, BuildInfo.Version);
+        if (r is null) return;
+        Policy = r.Policy;
+        if (_clock is not ServerSyncedClock synced) return;
+        var (state, adjust) = synced.Sync(r.ServerTime, watch.Elapsed);
+        if (state != _lastSync || adjust.Duration() >= TimeSpan.FromSeconds(1))
+            M0Log.Write($"[시계] 서버 시각 맞춤 {state} ({adjust.TotalSeconds:+0.#;-0.#;0}초)");
+        _lastSync = state;
+        if (state != ClockSync.Applied) return;
+        if (synced.Export(ClockStore.BootId() ?? "") is { } anchor) ClockStore.Save(anchor);
+        // 남은 시간이 갑자기 줄었을 수 있다.
+        Engine.ArmGuard();
+    }
+
+    /// 진단 창의 판·서버 줄.
+    public string EditionLine() => $"판 {Ui.EditionName(Edition)} · " + (Link is null ? "서버 없음(오프라인)"
+        : $"서버 {Link.BaseUri.Authority} {(Link.Online ? "연결됨" : "연결 안 됨")} · {(Link.DemoToken ? "데모 토큰" : "등록된 기기")}");
+
     /// 서버 주소 — 서버를 모르면 null.
-    public Uri? Server => null;
+    public Uri? Server => Link?.BaseUri;
 
     /// 곧 퇴근·잠김 중에는 규칙을 바꾸지 않는다.
     public bool CanEditRules => Engine.Current.State == AgentState.Working;
@@ -209,7 +258,7 @@ internal sealed class Agent
 
     public TrayInfo Info() => new(
         Edition == Edition.Company,
-        $"{Settings.DaysLabel} {Settings.EndTime}",
+        $"{Settings.DaysLabel} {Settings.EndTime}" + (Link is { Online: false } ? L.T(" · 오프라인", " · offline") : ""),
         L.T("오늘 사용 연장", "Extensions today"),
         L.T($"{Engine.ExtUsed}/{Settings.ExtPerDay}회 · {Ui.Span(TimeSpan.FromMinutes(Engine.ExtTotalMinutes))}",
             $"{Engine.ExtUsed}/{Settings.ExtPerDay} · {Ui.Span(TimeSpan.FromMinutes(Engine.ExtTotalMinutes))}"));

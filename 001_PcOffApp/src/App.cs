@@ -42,7 +42,7 @@ internal sealed class App : Application
             ? new DryRunLockActuator(M0Log.Write)
             : OperatingSystem.IsWindows() ? new WindowsLockActuator() : new SessionLockStandIn();
         _idle = OperatingSystem.IsWindows() ? new WindowsIdleSource() : new IdleStandIn();
-        _agent = new Agent(clock, settings, actuator);
+        _agent = new Agent(clock, settings, actuator, Agent.Connect(DeviceStore.Load()));
         _overlays = new OverlayHost(_agent);
         ISessionEvents session = OperatingSystem.IsWindows() ? new WindowsSessionEvents() : new SessionEventsStandIn();
         // 세션 알림은 다른 스레드에서 온다.
@@ -64,6 +64,9 @@ internal sealed class App : Application
 
         new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Normal, (_, _) => engine.Tick()).Start();
         engine.Tick();
+        // 하트비트: 시작할 때와 30초마다.
+        new DispatcherTimer(TimeSpan.FromSeconds(30), DispatcherPriority.Normal, (_, _) => _ = _agent.HeartbeatAsync()).Start();
+        _ = _agent.HeartbeatAsync();
         base.OnFrameworkInitializationCompleted();
     }
 
@@ -92,7 +95,7 @@ internal sealed class App : Application
 
     private void OpenDiagnostics() => new DiagnosticsWindow(_agent.Engine, _idle, _agent.Actuator, _overlays,
         _agent.StartDemo, _agent.ResetDefault,
-        () => $"판 {Ui.EditionName(_agent.Edition)} · 서버 없음(오프라인)",
+        _agent.EditionLine,
         () => _agent.LockNow("진단 창 T3")).Show();
 
     private void Quit()
