@@ -37,27 +37,34 @@ internal sealed class Agent
     public AppSettings Settings { get; }
     public AgentEngine Engine { get; }
     public ILockActuator Actuator { get; }
-    public Edition Edition { get; } = Edition.Personal;
+    /// 회사판: 회사판으로 등록된 기기, 또는 등록 없이 데모 토큰으로 서버에 붙은 데모 설정.
+    public Edition Edition => Device?.IsCompany == true || Device is null && Link is { DemoToken: true }
+        ? Edition.Company : Edition.Personal;
     public bool IsDemo => Engine.Steps == WarningSteps.Demo;
 
     private readonly IClock _clock;
     private ClockSync? _lastSync;
 
     /// 서버 연결 — 없으면 오프라인으로 돈다.
-    public ServerLink? Link { get; }
+    public ServerLink? Link { get; private set; }
+    /// 이 PC 의 등록 정보 — 등록 안 됐으면 null.
+    public DeviceIdentity? Device { get; private set; }
+    /// 서버가 이 기기의 등록을 해제했다(다시 등록할 때).
+    public event Action? Revoked;
     /// 마지막 하트비트로 받은 정책.
     public AgentPolicy? Policy { get; private set; }
 
-    public Agent(IClock clock, AppSettings settings, ILockActuator actuator, ServerLink? link = null)
+    public Agent(IClock clock, AppSettings settings, ILockActuator actuator, ServerLink? link = null, DeviceIdentity? device = null)
     {
         Settings = settings;
         Actuator = actuator;
-        Link = link;
+        Device = device;
         _clock = clock;
+        Join(link);
         // 같은 부팅 안의 재시작이면 첫 서버 응답 전에도 저장된 보정값을 쓴다.
         if (clock is ServerSyncedClock synced && ClockStore.Load() is { } anchor)
             M0Log.Write("[시계] 저장된 서버 기준 " + (synced.Restore(anchor, ClockStore.BootId() ?? "") ? "복원" : "버림(다른 부팅)"));
-        Engine = new AgentEngine(clock, now => (RegularEnd(now), Settings.Steps), "personal", TimeZoneInfo.Local);
+        Engine = new AgentEngine(clock, Rules, EditionCode, Zone);
         Engine.StateChanged += (_, now) =>
         {
             if (now == AgentState.Locked) LockNow("종료 시각 " + Engine.EndAt.ToString("HH:mm:ss"));
@@ -71,6 +78,47 @@ internal sealed class Agent
         if (c is not (SessionChange.Unlock or SessionChange.Logon)) return;
         M0Log.Write($"[세션] {c} — 다시 판정");
         Engine.Tick();
+    }
+
+    private string EditionCode => Edition == Edition.Company ? "company" : "personal";
+
+    /// 판에 따른 다음 종료와 경고: 회사판은 회사 정책(기본 경고), 개인판은 내 규칙.
+    private (DateTimeOffset, WarningSteps) Rules(DateTimeOffset now) => Edition == Edition.Company
+        ? (CompanyDay.NextEnd(now, OrgEnd, Zone), WarningSteps.Default) : (RegularEnd(now), Settings.Steps);
+
+    /// 회사 정책의 종료 시각 — 받은 정책, 없으면 등록 정보에 남겨 둔 값(오프라인 시작), 그것도 없으면 18:00.
+    private string? OrgEndTime => Policy?.EndTime ?? Device?.OrgEndTime;
+    private string? OrgTimeZone => Policy?.TimeZone ?? Device?.OrgTimeZone;
+    private TimeOnly OrgEnd => TimeOnly.TryParseExact(OrgEndTime, "HH:mm", out var t) ? t : new(18, 0);
+    private TimeZoneInfo Zone => Edition == Edition.Company ? CompanyDay.Zone(OrgTimeZone) ?? TimeZoneInfo.Local : TimeZoneInfo.Local;
+
+    private void Join(ServerLink? link)
+    {
+        Link = link;
+        if (link is not null) link.Revoked += () => Revoked?.Invoke();
+    }
+
+    /// 등록: 서버에 보내고, 되면 기기 정보를 저장하고 그 판과 그 서버로 바꾼다. 등록 해제 뒤면 이전 토큰으로 다시 등록.
+    public async Task<EnrollClient.Result> EnrollAsync(Uri server, string email, string password, string code, string deviceName)
+    {
+        var r = await EnrollClient.EnrollAsync(server, new EnrollRequest(email, password, code, deviceName,
+            System.Runtime.InteropServices.RuntimeInformation.OSDescription, BuildInfo.Version), Device?.Token);
+        if (r.Ok is not { } ok) return r;
+        var before = Edition;
+        Device = new DeviceIdentity(ok.DeviceId, server.ToString(), ok.Token, Convert.FromBase64String(ok.Secret),
+            ok.Edition, ok.OrgName ?? "", ok.UserName ?? "", deviceName);
+        DeviceStore.Save(Device);
+        Join(new ServerLink(server, ok.Token));
+        Policy = null;   // 정책은 새 연결의 첫 하트비트에서 다시 받는다
+
+        M0Log.Write($"[등록] {server.Authority} 에 {ok.Edition} 판으로 등록됨 — {deviceName}");
+        (Engine.Edition, Engine.Zone) = (EditionCode, Zone);
+        if (Edition != before)
+        {
+            var (end, steps) = Rules(Engine.Now);
+            Engine.Schedule(end, steps);
+        }
+        return r;
     }
 
     /// 설정의 규칙(주말, 날짜별 예외)으로 정한 다음 종료 시각.
@@ -137,7 +185,9 @@ internal sealed class Agent
         var watch = Stopwatch.StartNew();
         var r = await Link.HeartbeatAsync(Policy?.Version ?? 0, BuildInfo.Version);
         if (r is null) return;
+        var (endBefore, zoneBefore) = (OrgEndTime, OrgTimeZone);
         Policy = r.Policy;
+        if (Edition == Edition.Company && (OrgEndTime != endBefore || OrgTimeZone != zoneBefore)) OrgRuleChanged();
         if (_clock is not ServerSyncedClock synced) return;
         var (state, adjust) = synced.Sync(r.ServerTime, watch.Elapsed);
         if (state != _lastSync || adjust.Duration() >= TimeSpan.FromSeconds(1))
@@ -147,6 +197,17 @@ internal sealed class Agent
         if (synced.Export(ClockStore.BootId() ?? "") is { } anchor) ClockStore.Save(anchor);
         // 남은 시간이 갑자기 줄었을 수 있다.
         Engine.ArmGuard();
+    }
+
+    /// 회사 정책의 종료·시간대가 바뀌었다: 다음 오프라인 시작을 위해 남기고, 오늘 종료를 규칙 변경처럼 다시 잡는다.
+    private void OrgRuleChanged()
+    {
+        if (Device is not null) DeviceStore.Save(Device = Device with { OrgEndTime = OrgEndTime, OrgTimeZone = OrgTimeZone });
+        Engine.Zone = Zone;
+        var (next, steps) = Rules(Engine.Now);
+        var plan = Plan(next, steps);
+        M0Log.Write($"[정책] 회사 종료 {OrgEndTime} ({OrgTimeZone}) — 오늘은 {plan}");
+        if (plan == RuleChange.Apply) Engine.MoveEnd(next, steps);
     }
 
     /// 진단 창의 판·서버 줄.
@@ -165,7 +226,7 @@ internal sealed class Agent
         Settings: () => Settings,
         CanEditRules: () => CanEditRules,
         IsDemo: () => IsDemo,
-        CompanyPolicy: () => [],
+        CompanyPolicy: CompanyPolicy,
         SetLanguage: v =>
         {
             Settings.Language = v;
@@ -240,6 +301,19 @@ internal sealed class Agent
         }
     }
 
+    /// 설정 창의 회사 정책 목록(받아 둔 정책).
+    public IReadOnlyList<(string, string)> CompanyPolicy() => Policy is not { } p ? [] :
+    [
+        (L.T("퇴근 시각", "End time"), OrgEndTime ?? "—"),
+        (L.T("시간대", "Time zone"), OrgTimeZone ?? "—"),
+        (L.T("연장 선택", "Extension choices"), string.Join(" · ", p.ExtensionChoicesMinutes.Select(m => Ui.Span(TimeSpan.FromMinutes(m))))),
+        (L.T("회당 최대", "Longest each"), Ui.Span(TimeSpan.FromMinutes(p.MaxEachMinutes))),
+        (L.T("주간 한도 (사용)", "Weekly cap (used)"), $"{Ui.Span(TimeSpan.FromMinutes(p.WeeklyCapMinutes))} ({Ui.Span(TimeSpan.FromMinutes(p.WeekUsedMinutes))})"),
+        (L.T("유예", "Grace"), Ui.Span(TimeSpan.FromMinutes(p.GraceMinutes))),
+        (L.T("승인자", "Approver"), p.ApproverName),
+        (L.T("회사", "Organisation"), p.OrgName),
+    ];
+
     private RuleChange Plan(DateTimeOffset next, WarningSteps steps) =>
         WorkDay.PlanRuleChange(Engine.Now, Engine.EndAt, Engine.BaseEnd, next, steps.First, Engine.StoppedUntil is not null);
 
@@ -256,10 +330,16 @@ internal sealed class Agent
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
     }
 
-    public TrayInfo Info() => new(
-        Edition == Edition.Company,
-        $"{Settings.DaysLabel} {Settings.EndTime}" + (Link is { Online: false } ? L.T(" · 오프라인", " · offline") : ""),
-        L.T("오늘 사용 연장", "Extensions today"),
-        L.T($"{Engine.ExtUsed}/{Settings.ExtPerDay}회 · {Ui.Span(TimeSpan.FromMinutes(Engine.ExtTotalMinutes))}",
-            $"{Engine.ExtUsed}/{Settings.ExtPerDay} · {Ui.Span(TimeSpan.FromMinutes(Engine.ExtTotalMinutes))}"));
+    public TrayInfo Info()
+    {
+        var offline = Link is { Online: false } ? L.T(" · 오프라인", " · offline") : "";
+        if (Edition == Edition.Company)
+            return new(true, $"{Policy?.OrgName ?? Device?.OrgName} {OrgEnd:HH:mm}" + offline,
+                L.T("이번 주 사용 연장", "Extensions this week"),
+                Policy is { } p ? $"{Ui.Span(TimeSpan.FromMinutes(p.WeekUsedMinutes))} / {Ui.Span(TimeSpan.FromMinutes(p.WeeklyCapMinutes))}" : "—");
+        return new(false, $"{Settings.DaysLabel} {Settings.EndTime}" + offline,
+            L.T("오늘 사용 연장", "Extensions today"),
+            L.T($"{Engine.ExtUsed}/{Settings.ExtPerDay}회 · {Ui.Span(TimeSpan.FromMinutes(Engine.ExtTotalMinutes))}",
+                $"{Engine.ExtUsed}/{Settings.ExtPerDay} · {Ui.Span(TimeSpan.FromMinutes(Engine.ExtTotalMinutes))}"));
+    }
 }

@@ -42,7 +42,8 @@ internal sealed class App : Application
             ? new DryRunLockActuator(M0Log.Write)
             : OperatingSystem.IsWindows() ? new WindowsLockActuator() : new SessionLockStandIn();
         _idle = OperatingSystem.IsWindows() ? new WindowsIdleSource() : new IdleStandIn();
-        _agent = new Agent(clock, settings, actuator, Agent.Connect(DeviceStore.Load()));
+        var device = DeviceStore.Load();
+        _agent = new Agent(clock, settings, actuator, Agent.Connect(device), device);
         _overlays = new OverlayHost(_agent);
         ISessionEvents session = OperatingSystem.IsWindows() ? new WindowsSessionEvents() : new SessionEventsStandIn();
         // 세션 알림은 다른 스레드에서 온다.
@@ -67,6 +68,9 @@ internal sealed class App : Application
         // 하트비트: 시작할 때와 30초마다.
         new DispatcherTimer(TimeSpan.FromSeconds(30), DispatcherPriority.Normal, (_, _) => _ = _agent.HeartbeatAsync()).Start();
         _ = _agent.HeartbeatAsync();
+        // 등록 안 된 PC 면 등록 창을 연다. 서버가 등록을 해제하면 다시 등록하게 한다.
+        _agent.Revoked += OpenEnroll;
+        if (device is null) OpenEnroll();
         base.OnFrameworkInitializationCompleted();
     }
 
@@ -90,6 +94,8 @@ internal sealed class App : Application
         _popup.Closed += (_, _) => _popup = null;
         _popup.Show();
     }
+
+    private void OpenEnroll() => new EnrollWindow(_agent, () => _ = _agent.HeartbeatAsync()).Show();
 
     private void OpenAbout() => new AboutWindow(_agent.Edition).Show();
 
