@@ -32,7 +32,7 @@ internal sealed record TrayInfo(bool Company, string Rule, string StatName, stri
 /// 앱의 화면 밖 부분: 설정, 엔진, 잠금 실행체를 잇고 연장 제안과 트레이 정보를 만든다.
 /// 창은 App 이 띄운다.
 /// </summary>
-internal sealed class Agent
+internal sealed partial class Agent
 {
     public AppSettings Settings { get; }
     public AgentEngine Engine { get; }
@@ -143,6 +143,7 @@ internal sealed class Agent
     /// 개인판 사용 연장: 회당 최대까지의 선택지, 하루 횟수 제한. 시연 중에는 30초가 먼저.
     public ExtensionPrompt Offer(string where)
     {
+        if (Edition == Edition.Company) return CompanyOffer();
         var e = Engine;
         var choices = AppSettings.MaxChoices.Where(m => m <= Settings.ExtMaxMinutes)
             .Select(m => TimeSpan.FromMinutes(m)).ToList();
@@ -185,6 +186,9 @@ internal sealed class Agent
         var watch = Stopwatch.StartNew();
         var r = await Link.HeartbeatAsync(Policy?.Version ?? 0, BuildInfo.Version);
         if (r is null) return;
+        foreach (var d in r.Decisions)
+            if (Request is { Status: RequestStatus.Pending } q && d.Id == q.Body.Id && d.Status != ExtensionStatusCode.Pending)
+                Decide(d, serverCounted: true);
         var (endBefore, zoneBefore) = (OrgEndTime, OrgTimeZone);
         Policy = r.Policy;
         if (Edition == Edition.Company && (OrgEndTime != endBefore || OrgTimeZone != zoneBefore)) OrgRuleChanged();

@@ -103,10 +103,10 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
         Tick();
     }
 
-    /// 종료 시각과 지금 중 늦은 쪽에서 by 만큼 민다.
-    public void Extend(TimeSpan by)
+    /// 종료 시각과 지금 중 늦은 쪽(승인된 신청은 신청한 때의 종료)에서 by 만큼 민다.
+    public void Extend(TimeSpan by, DateTimeOffset? from = null)
     {
-        EndAt = (EndAt > Now ? EndAt : Now) + by;
+        EndAt = (from ?? (EndAt > Now ? EndAt : Now)) + by;
         ExtUsed++;
         ExtTotalMinutes += (int)Math.Ceiling(by.TotalMinutes);
         LockedAt = null;

@@ -45,6 +45,7 @@ internal sealed class App : Application
         var device = DeviceStore.Load();
         _agent = new Agent(clock, settings, actuator, Agent.Connect(device), device);
         _overlays = new OverlayHost(_agent);
+        _agent.OpenRequestWindow = chosen => new RequestWindow(_agent, chosen).Show();
         ISessionEvents session = OperatingSystem.IsWindows() ? new WindowsSessionEvents() : new SessionEventsStandIn();
         // 세션 알림은 다른 스레드에서 온다.
         session.Changed += c => Dispatcher.UIThread.Post(() => _agent.OnSession(c));
@@ -85,7 +86,7 @@ internal sealed class App : Application
     {
         if (_popup is not null) { _popup.Activate(); return; }
         _popup = new TrayPopup(_overlays.Primary, _agent.Engine, _agent.Offer, _agent.Info,
-            openWeb: _agent.OpenWeb, openDiagnostics: OpenDiagnostics, quit: Quit, openExtension: () => { },
+            openWeb: _agent.OpenWeb, openDiagnostics: OpenDiagnostics, quit: Quit, openExtension: () => _agent.OpenRequestWindow(null),
             openSettings: () => new SettingsWindow(_agent.Host(ApplyTheme, OpenAbout)).Show(), openAbout: OpenAbout,
             stopToday: _agent.Edition == Edition.Personal ? () => ConfirmWindow.Ask(
                 L.T("오늘은 그만 잠글까요?", "Stop locking today?"),
