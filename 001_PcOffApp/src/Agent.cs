@@ -137,8 +137,12 @@ internal sealed partial class Agent
     /// 시연: 90초 뒤 퇴근, 경고 60·30·10초 전.
     public void StartDemo() => Engine.Schedule(Engine.Now.AddSeconds(90), WarningSteps.Demo);
 
-    /// 설정대로 오늘 일정.
-    public void ResetDefault() => Engine.Schedule(RegularEnd(Engine.Now), Settings.Steps);
+    /// 규칙대로(개인판은 설정, 회사판은 정책) 오늘 일정.
+    public void ResetDefault()
+    {
+        var (end, steps) = Rules(Engine.Now);
+        Engine.Schedule(end, steps);
+    }
 
     /// 개인판 사용 연장: 회당 최대까지의 선택지, 하루 횟수 제한. 시연 중에는 30초가 먼저.
     public ExtensionPrompt Offer(string where)

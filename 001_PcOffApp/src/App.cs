@@ -46,6 +46,7 @@ internal sealed class App : Application
         _agent = new Agent(clock, settings, actuator, Agent.Connect(device), device);
         _overlays = new OverlayHost(_agent);
         _agent.OpenRequestWindow = chosen => new RequestWindow(_agent, chosen).Show();
+        _agent.Notice += text => ConfirmWindow.Ask("PCOFF", text, L.T("확인", "OK"), L.T("닫기", "Close"), () => { });
         ISessionEvents session = OperatingSystem.IsWindows() ? new WindowsSessionEvents() : new SessionEventsStandIn();
         // 세션 알림은 다른 스레드에서 온다.
         session.Changed += c => Dispatcher.UIThread.Post(() => _agent.OnSession(c));

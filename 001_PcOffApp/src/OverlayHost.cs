@@ -75,8 +75,32 @@ internal sealed class OverlayHost(Agent agent)
                 L.T("더 필요하면 — 사용 연장", "Need more time — extend"), dark: true);
             col.Children.Add(new Border { BorderBrush = Palette.B(Palette.LockLine), BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(0, 16, 0, 0), Child = pick });
             if (go is not null) col.Children.Add(go);
+            if (agent.Edition == Edition.Company) col.Children.Add(Emergency(agent.EmergencyView()));
         }
         return col;
+    }
+
+    /// 회사판: 그날의 코드로 비상 해제.
+    private static Control Emergency(EmergencyView v)
+    {
+        var col = new StackPanel { Spacing = 8 };
+        col.Children.Add(Ui.Text(L.T("비상 해제", "Emergency release"), 16, FontWeight.Bold, Brushes.White));
+        col.Children.Add(Ui.Text(L.T("관리자에게 받은 오늘의 6자리 코드로, 하루 한 번", "With today's 6-digit code from your admin, once a day"),
+            12, FontWeight.Normal, Palette.B(Palette.LockInk2)));
+        if (v.DemoCode != "")
+            col.Children.Add(Ui.Text(L.T("[시연] 오늘 코드 ", "[demo] today's code ") + v.DemoCode, 13, FontWeight.SemiBold, Palette.B(Palette.AccentOnDark)));
+        var categories = L.En ? EmergencyReasonCategories.English : EmergencyReasonCategories.Korean;
+        var category = categories[0];
+        col.Children.Add(Ui.Seg(categories.Select(c => (c, c)).ToList(), category, c => category = c));
+        var code = new TextBox { PlaceholderText = "000000", MaxLength = 7, Width = 140, FontSize = 16, HorizontalAlignment = HorizontalAlignment.Left };
+        col.Children.Add(code);
+        var said = Ui.Text("", 13, FontWeight.SemiBold, Palette.B(Palette.WarnSoftOnLock));
+        var (pick, go) = Ui.ExtensionPick(v.Pick with { Apply = span => said.Text = v.Redeem(code.Text ?? "", category, span) },
+            L.T("얼마나?", "How long?"), dark: true);
+        col.Children.Add(pick);
+        if (go is not null) col.Children.Add(go);
+        col.Children.Add(said);
+        return new Border { BorderBrush = Palette.B(Palette.LockLine), BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(0, 16, 0, 0), Child = col };
     }
 
     /// 팝업을 화면 작업 영역의 오른쪽 아래(트레이 곁)에 둔다.
