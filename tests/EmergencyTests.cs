@@ -34,6 +34,8 @@ public class EmergencyTests
 
         var notices = new List<string>();
         agent.Notice += notices.Add;
+        int Reported() => M0Log.Snapshot().Count(l => l.Contains("[비상] 서버에 알림"));
+        var reported = Reported();
         view.Redeem(code[..3] + " " + code[3..], "Outage response", TimeSpan.FromMinutes(15));
         Assert.Equal((AgentState.WarningFirst, agent.Engine.Now.AddMinutes(15)), (agent.Engine.Current.State, agent.Engine.EndAt));
         Assert.Equal([code], DayStore.Load()!.UsedCodes!);
@@ -43,6 +45,7 @@ public class EmergencyTests
         Assert.Equal(end, agent.Engine.EndAt);
 
         // the server holds the first release, so the same device and date again needs a manual check
+        for (var i = 0; i < 100 && Reported() == reported; i++) await Task.Delay(50);
         var again = LockedDemo(url);
         var told = new TaskCompletionSource<string>();
         again.Notice += told.SetResult;

@@ -87,7 +87,7 @@ internal sealed class App : Application
     {
         if (_popup is not null) { _popup.Activate(); return; }
         _popup = new TrayPopup(_overlays.Primary, _agent.Engine, _agent.Offer, _agent.Info,
-            openWeb: _agent.OpenWeb, openDiagnostics: OpenDiagnostics, quit: Quit, openExtension: () => _agent.OpenRequestWindow(null),
+            openWeb: _agent.OpenWeb, openDiagnostics: OpenDiagnostics, quit: Quit, openExtension: () => _agent.OpenRequestWindow?.Invoke(null),
             openSettings: () => new SettingsWindow(_agent.Host(ApplyTheme, OpenAbout)).Show(), openAbout: OpenAbout,
             stopToday: _agent.Edition == Edition.Personal ? () => ConfirmWindow.Ask(
                 L.T("오늘은 그만 잠글까요?", "Stop locking today?"),
