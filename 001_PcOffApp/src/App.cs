@@ -22,6 +22,7 @@ internal sealed class App : Application
     private IIdleSource _idle = null!;
     private TrayIcon _tray = null!;
     private TrayPopup? _popup;
+    private ISessionEvents _session = null!;
 
     [STAThread]
     public static void Main(string[] args) => AppBuilder.Configure<App>().UsePlatformDetect()
@@ -47,9 +48,9 @@ internal sealed class App : Application
         _overlays = new OverlayHost(_agent);
         _agent.OpenRequestWindow = chosen => new RequestWindow(_agent, chosen).Show();
         _agent.Notice += text => ConfirmWindow.Ask("PCOFF", text, L.T("확인", "OK"), L.T("닫기", "Close"), () => { });
-        ISessionEvents session = OperatingSystem.IsWindows() ? new WindowsSessionEvents() : new SessionEventsStandIn();
+        _session = OperatingSystem.IsWindows() ? new WindowsSessionEvents() : new SessionEventsStandIn();
         // 세션 알림은 다른 스레드에서 온다.
-        session.Changed += c => Dispatcher.UIThread.Post(() => _agent.OnSession(c));
+        _session.Changed += c => Dispatcher.UIThread.Post(() => _agent.OnSession(c));
 
         var engine = _agent.Engine;
         _tray = new TrayIcon { Icon = Ui.TrayIcon(AgentState.Working), ToolTipText = "PCOFF" };
