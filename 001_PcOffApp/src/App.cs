@@ -53,7 +53,7 @@ internal sealed class App : Application
         _session.Changed += c => Dispatcher.UIThread.Post(() => _agent.OnSession(c));
 
         var engine = _agent.Engine;
-        _tray = new TrayIcon { Icon = Ui.TrayIcon(AgentState.Working), ToolTipText = "PCOFF" };
+        _tray = new TrayIcon { Icon = Ui.TrayIcon(engine.Current.State), ToolTipText = "PCOFF" };
         _tray.Clicked += (_, _) => OpenPopup();
         TrayIcon.SetIcons(this, [_tray]);
         engine.StateChanged += (before, now) =>
