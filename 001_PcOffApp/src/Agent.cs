@@ -153,13 +153,12 @@ internal sealed partial class Agent
             .Select(m => TimeSpan.FromMinutes(m)).ToList();
         if (IsDemo) choices.Insert(0, TimeSpan.FromSeconds(30));
         var left = Settings.ExtPerDay - e.ExtUsed;
-        DateTimeOffset From() => e.EndAt > e.Now ? e.EndAt : e.Now;
         return new ExtensionPrompt(
             CanExtend: left > 0,
             Choices: choices,
             Default: choices[0],
             IsDemo: IsDemo,
-            PreviewEnd: span => From() + span,
+            PreviewEnd: span => e.ExtendFrom + span,
             Note: _ => L.T($"오늘 {left}회 남음", $"{left} left today"),
             GoText: span => L.T($"{Ui.Span(span)} 연장", $"Extend {Ui.Span(span)}"),
             Apply: span =>
@@ -227,6 +226,7 @@ internal sealed partial class Agent
 
     /// 곧 퇴근·잠김 중에는 규칙을 바꾸지 않는다.
     public bool CanEditRules => Engine.Current.State == AgentState.Working;
+    private static string NotNow => L.T("곧 퇴근·잠김 중에는 바꿀 수 없어요", "Not while your workday is ending or locked");
 
     /// 설정 창이 쓰는 앱 쪽 동작. 테마 적용·정보 창은 화면 쪽이 넘긴다.
     public SettingsHost Host(Action<string> applyTheme, Action openAbout) => new(
@@ -255,7 +255,7 @@ internal sealed partial class Agent
     /// 내 규칙 저장. 저장되면 null, 아니면 창이 빨갛게 보일 말.
     public string? SaveRules(string end, string warnings, int perDay, int max, bool weekends)
     {
-        if (!CanEditRules) return L.T("곧 퇴근·잠김 중에는 바꿀 수 없어요", "Not while your workday is ending or locked");
+        if (!CanEditRules) return NotNow;
         if (!TimeOnly.TryParseExact(end.Trim(), "HH:mm", out var endTime))
             return L.T("퇴근 시각은 18:30 처럼 24시간 형식으로", "Enter the end time like 18:30");
         var steps = AppSettings.StepsOf(warnings);
@@ -275,7 +275,7 @@ internal sealed partial class Agent
     /// 날짜별 예외 넣기·빼기. (오류, 저장 안내) — 오늘이면 오늘 종료도 규칙 변경처럼 다시 잡는다.
     public (string? Error, string? Saved) SetException(DateOnly date, TimeOnly? end, bool remove)
     {
-        if (!CanEditRules) return (L.T("곧 퇴근·잠김 중에는 바꿀 수 없어요", "Not while your workday is ending or locked"), null);
+        if (!CanEditRules) return (NotNow, null);
         var today = DateOnly.FromDateTime(Engine.Now.DateTime);
         var key = date.ToString("yyyy-MM-dd");
         var before = Settings.Exceptions.ToList();

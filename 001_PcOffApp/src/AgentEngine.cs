@@ -27,6 +27,8 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
     public DateTimeOffset? LockedAt { get; private set; }
     public DateTimeOffset? StoppedUntil { get; private set; }
     public WarningSteps Steps { get; private set; } = WarningSteps.Default;
+    /// 연장이 시작되는 시각: 종료 시각과 지금 중 늦은 쪽 — 미리보기도 이것을 쓴다.
+    public DateTimeOffset ExtendFrom => EndAt > Now ? EndAt : Now;
     /// 실제로 잠기는 시각: 종료 시각, 또는 마지막 경고 유예가 도는 동안 그 끝.
     public DateTimeOffset LockAt => _guard.HoldUntil ?? EndAt;
     /// Starts as Working with no limit, so the first tick reports any other state as a change.
@@ -103,10 +105,10 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
         Tick();
     }
 
-    /// 종료 시각과 지금 중 늦은 쪽(승인된 신청은 신청한 때의 종료)에서 by 만큼 민다.
+    /// ExtendFrom(승인된 신청은 신청한 때의 종료)에서 by 만큼 민다.
     public void Extend(TimeSpan by, DateTimeOffset? from = null)
     {
-        EndAt = (from ?? (EndAt > Now ? EndAt : Now)) + by;
+        EndAt = (from ?? ExtendFrom) + by;
         ExtUsed++;
         ExtTotalMinutes += (int)Math.Ceiling(by.TotalMinutes);
         LockedAt = null;

@@ -27,13 +27,12 @@ internal sealed partial class Agent
         var choices = p?.ExtensionChoicesMinutes.Where(m => m <= p.MaxEachMinutes && m <= left)
             .Select(m => TimeSpan.FromMinutes(m)).ToList() ?? [];
         var pending = Request is { Status: RequestStatus.Pending };
-        DateTimeOffset From() => Engine.EndAt > Engine.Now ? Engine.EndAt : Engine.Now;
         return new ExtensionPrompt(
             CanExtend: !pending && choices.Count > 0,
             Choices: choices,
             Default: choices.FirstOrDefault(),
             IsDemo: IsDemo,
-            PreviewEnd: span => From() + span,
+            PreviewEnd: span => Engine.ExtendFrom + span,
             Note: _ => L.T($"이번 주 {Ui.Span(TimeSpan.FromMinutes(left))} 남음", $"{Ui.Span(TimeSpan.FromMinutes(left))} left this week"),
             GoText: span => L.T($"{Ui.Span(span)} 신청…", $"Request {Ui.Span(span)}…"),
             Apply: span => OpenRequestWindow?.Invoke(span),
@@ -73,12 +72,14 @@ internal sealed partial class Agent
             });
     }
 
+    private static string Unreachable => L.T("서버에 닿지 못했어요 — 잠시 뒤 다시", "Couldn't reach the server — try again shortly");
+
     /// 신청을 보낸다. 실패하면 RequestError 에 까닭.
     public async Task SendRequestAsync(TimeSpan span, string reason)
     {
         var body = new ExtensionRequestBody(Guid.NewGuid(), (int)span.TotalMinutes, reason.Trim(), Engine.EndAt);
         var (decision, error) = Link is null ? default : await Link.SendExtensionAsync(body);
-        RequestError = decision is null ? error?.Message ?? L.T("서버에 닿지 못했어요 — 잠시 뒤 다시", "Couldn't reach the server — try again shortly") : null;
+        RequestError = decision is null ? error?.Message ?? Unreachable : null;
         if (decision is not null)
         {
             Request = new CompanyRequest(body, Engine.Now, RequestStatus.Pending);
@@ -91,7 +92,7 @@ internal sealed partial class Agent
     {
         if (Request is not { Status: RequestStatus.Pending } q || Link is null) return;
         var (decision, error) = await Link.CancelAsync(q.Body.Id);
-        RequestError = decision is null ? error?.Message ?? L.T("서버에 닿지 못했어요 — 잠시 뒤 다시", "Couldn't reach the server — try again shortly") : null;
+        RequestError = decision is null ? error?.Message ?? Unreachable : null;
         if (decision is not null) Decide(decision, serverCounted: true);
         else RequestChanged?.Invoke();
     }

@@ -26,7 +26,7 @@ internal sealed partial class Agent
             Choices: choices,
             Default: choices.FirstOrDefault(),
             IsDemo: IsDemo,
-            PreviewEnd: span => (Engine.EndAt > Engine.Now ? Engine.EndAt : Engine.Now) + span,
+            PreviewEnd: span => Engine.ExtendFrom + span,
             Note: _ => L.T("하루 한 번", "once a day"),
             GoText: span => L.T($"코드로 {Ui.Span(span)} 해제", $"Release {Ui.Span(span)} with the code"),
             Apply: _ => { },
