@@ -45,6 +45,18 @@ public class AgentTests
     }
 
     [Fact]
+    public void A_warning_already_due_at_start_is_reported_by_the_first_tick_after_subscribing()
+    {
+        Directory.CreateDirectory(M0Log.Folder);
+        File.Delete(Path.Combine(M0Log.Folder, "today.dat"));   // a fresh day, started 4 minutes before its end
+        var agent = new Agent(new FakeClock(Start.AddMinutes(56)), new AppSettings(), new DryRunLockActuator(_ => { }));
+        var seen = new List<AgentState>();
+        agent.Engine.StateChanged += (_, s) => seen.Add(s);   // as App does, after the agent is made
+        agent.Engine.Tick();
+        Assert.Equal([AgentState.WarningFinal], seen);
+    }
+
+    [Fact]
     public void Personal_extension_moves_the_end_counts_and_is_blocked_when_used_up()
     {
         var (agent, clock, _) = Make(new AppSettings { ExtPerDay = 2, ExtMaxMinutes = 30 });

@@ -47,7 +47,8 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
         var (regular, steps) = Rules(Now);
         var r = WorkDay.Decide(saved, Edition, regular, Now, Zone);
         M0Log.Write($"[하루] 시작 판단 {r.Kind}" + (r.Kind == ResumeKind.None ? "" : $" {r.EndAt:yyyy-MM-dd HH:mm:ss}"));
-        if (saved is null || r.Kind == ResumeKind.None) { Schedule(regular, steps); return; }
+        // 판정은 하지 않는다: 시작의 첫 틱이(구독한 뒤) 이미 온 경고도 바뀜으로 알린다.
+        if (saved is null || r.Kind == ResumeKind.None) { Schedule(regular, steps, tick: false); return; }
         Steps = steps;
         BaseEnd = saved.BaseEnd ?? saved.EndAt;
         EndAt = r.Kind == ResumeKind.Stopped ? saved.EndAt : r.EndAt;
@@ -83,7 +84,7 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
     }
 
     /// 새 일정: 종료 시각과 경고 시점을 바꾸고 하루 횟수를 새로 센다.
-    public void Schedule(DateTimeOffset end, WarningSteps steps)
+    public void Schedule(DateTimeOffset end, WarningSteps steps, bool tick = true)
     {
         EndAt = BaseEnd = end;
         Steps = steps;
@@ -92,7 +93,7 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
         LockedAt = StoppedUntil = null;
         M0Log.Write($"[일정] 종료 {end:yyyy-MM-dd HH:mm:ss}");
         Save();
-        Tick();
+        if (tick) Tick();
     }
 
     /// 오늘 종료만 옮긴다(규칙 변경) — 횟수는 그대로.
