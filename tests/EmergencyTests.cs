@@ -61,6 +61,19 @@ public class EmergencyTests
     }
 
     [Fact]
+    public async Task The_code_shown_before_the_policy_moves_the_company_date_is_the_one_taken()
+    {
+        var (server, url) = await StartServer("--Org:TimeZone=Asia/Seoul");   // a day ahead of this PC at 18:01 UTC
+        var agent = LockedDemo(url);
+        var view = agent.EmergencyView();   // drawn before the first heartbeat: the PC's zone
+        await agent.HeartbeatAsync();
+        Assert.Equal("Asia/Seoul", agent.Policy!.TimeZone);
+        view.Redeem(view.DemoCode, "기타", TimeSpan.FromMinutes(15));
+        Assert.NotEqual(AgentState.Locked, agent.Engine.Current.State);
+        await server.StopAsync();
+    }
+
+    [Fact]
     public void EmergencyCode_Normalize_and_Verify_edges()
     {
         Assert.Equal("012345", EmergencyCode.Normalize(" 012-345 "));

@@ -16,11 +16,13 @@ internal sealed partial class Agent
     private DateOnly CompanyDate => CompanyDay.Date(Engine.Now, Zone);
 
     /// 잠금 화면이 그리는 비상 해제. 시연 설정에서는 오늘 코드를 보여 준다.
+    /// 보이는 코드, 오늘 썼는지, 해제의 확인은 그릴 때의 회사 날짜 하나로 — 덮개는 한 번 그려진다.
     public EmergencyView EmergencyView()
     {
         var minutes = Policy is { } p ? p.ExtensionChoicesMinutes.Where(m => m <= p.MaxEachMinutes).ToList() : [.. AppSettings.MaxChoices];
         var choices = minutes.Select(m => TimeSpan.FromMinutes(m)).ToList();
-        var usedToday = Engine.UsedCodes.Contains(EmergencyCode.For(Secret, CompanyDate));
+        var date = CompanyDate;
+        var usedToday = Engine.UsedCodes.Contains(EmergencyCode.For(Secret, date));
         var pick = new ExtensionPrompt(
             CanExtend: !usedToday && choices.Count > 0,
             Choices: choices,
@@ -31,13 +33,13 @@ internal sealed partial class Agent
             GoText: span => L.T($"코드로 {Ui.Span(span)} 해제", $"Release {Ui.Span(span)} with the code"),
             Apply: _ => { },
             Blocked: L.T("오늘은 비상 해제를 이미 썼어요", "Today's emergency release is used"));
-        return new EmergencyView(pick, Redeem, Link is { DemoToken: true } ? EmergencyCode.For(Secret, CompanyDate) : "");
+        return new EmergencyView(pick, (code, category, span) => Redeem(code, category, span, date),
+            Link is { DemoToken: true } ? EmergencyCode.For(Secret, date) : "");
     }
 
-    /// 코드를 확인해 맞으면 종료를 늘리고(덮개가 닫힌다) 쓴 코드로 남긴 뒤 서버에 알린다. 보일 말을 돌려준다.
-    public string Redeem(string code, string category, TimeSpan span)
+    /// 코드를 date 의 것으로 확인해 맞으면 종료를 늘리고(덮개가 닫힌다) 쓴 코드로 남긴 뒤 서버에 알린다. 보일 말을 돌려준다.
+    public string Redeem(string code, string category, TimeSpan span, DateOnly date)
     {
-        var date = CompanyDate;
         var normalized = EmergencyCode.Normalize(code);
         if (normalized is not null && Engine.UsedCodes.Contains(normalized))
             return L.T("이미 쓴 코드예요 — 비상 해제는 하루 한 번", "That code was already used — one release a day");
