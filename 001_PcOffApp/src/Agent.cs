@@ -193,7 +193,7 @@ internal sealed partial class Agent
             if (Request is { Status: RequestStatus.Pending } q && d.Id == q.Body.Id && d.Status != ExtensionStatusCode.Pending)
                 Decide(d, serverCounted: true);
         var (endBefore, zoneBefore) = (OrgEndTime, OrgTimeZone);
-        Policy = r.Policy;
+        Policy = r.Policy with { WeekUsedMinutes = r.Policy.WeekUsedMinutes + _demoMinutes };
         if (Edition == Edition.Company && (OrgEndTime != endBefore || OrgTimeZone != zoneBefore)) OrgRuleChanged();
         if (_clock is not ServerSyncedClock synced) return;
         var (state, adjust) = synced.Sync(r.ServerTime, watch.Elapsed);

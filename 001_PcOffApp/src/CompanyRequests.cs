@@ -18,6 +18,8 @@ internal sealed partial class Agent
     public event Action? RequestChanged;
     /// 신청 창을 연다(고른 기간, 없으면 기본) — 화면 쪽이 넣는다.
     public Action<TimeSpan?>? OpenRequestWindow { get; set; }
+    /// 시연 승인으로 센 분 — 서버는 모르니 받는 정책마다 더한다.
+    private int _demoMinutes;
 
     /// 회사판의 사용 연장 제안: 정책의 선택지 가운데 회당 최대와 이번 주 남은 한도 안의 것. 고르면 신청 창으로.
     private ExtensionPrompt CompanyOffer()
@@ -113,6 +115,7 @@ internal sealed partial class Agent
         {
             Engine.Extend(TimeSpan.FromMinutes(q.Body.Minutes), q.Body.FromEnd);
             // 서버가 센 것은 다음 정책에 이미 들어 있다.
+            if (!serverCounted) _demoMinutes += q.Body.Minutes;
             if (!serverCounted && Policy is { } p) Policy = p with { WeekUsedMinutes = p.WeekUsedMinutes + q.Body.Minutes };
         }
         RequestChanged?.Invoke();

@@ -136,7 +136,9 @@ public static class ServerApp
                 if (Caller(ctx, out var refusal) is not { } device) return refusal!;
                 var now = DateTimeOffset.Now;
                 // Pending requests are decided by the policy: within the longest each and the weekly cap.
-                foreach (var r in requests.Values.Where(r => r.DeviceId == device.Id && r.Status == ExtensionStatusCode.Pending))
+                // The demo device has no approver: its requests are left to the agent's demo buttons.
+                foreach (var r in requests.Values.Where(r => r.DeviceId == device.Id && r.Status == ExtensionStatusCode.Pending
+                    && device.Token != AgentApi.DemoDeviceToken))
                 {
                     var fits = r.Body.Minutes <= org.MaxEachMinutes
                         && (r.Edition != "company" || WeekUsed(now) + r.Body.Minutes <= org.WeeklyCapMinutes);
