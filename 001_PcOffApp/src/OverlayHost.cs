@@ -66,7 +66,7 @@ internal sealed class OverlayHost(Agent agent)
         var col = new StackPanel { Spacing = 16, Width = 460, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         col.Children.Add(Ui.Brand(20, onLock: true));
         col.Children.Add(Ui.Text(L.T("오늘 근무는 끝났어요", "Your workday is over"), 30, FontWeight.ExtraBold, Brushes.White));
-        col.Children.Add(Ui.Text(L.T($"{e.EndAt:HH:mm} 에 잠겼어요 ", $"Locked at {e.EndAt:HH:mm} ")
+        col.Children.Add(Ui.Text(L.T($"{e.LockedAt ?? e.EndAt:HH:mm} 에 잠겼어요 ", $"Locked at {e.LockedAt ?? e.EndAt:HH:mm} ")
             + Ui.Until(Ui.DayName(WorkDay.NextStart(e.Now, TimeZoneInfo.Local)) + " " + WorkDay.DefaultStart.ToString("HH:mm")),
             15, FontWeight.Normal, Palette.B(Palette.LockInk2)));
         if (primary)
