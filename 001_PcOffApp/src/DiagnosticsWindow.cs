@@ -75,7 +75,8 @@ internal sealed class DiagnosticsWindow : Window
         {
             // Working set in bytes divided by 1,048,576 gives MB, e.g. 157,286,400 bytes shows as
             // 150 MB.
-            double mb = Process.GetCurrentProcess().WorkingSet64 / 1048576.0;
+            using var self = Process.GetCurrentProcess();
+            double mb = self.WorkingSet64 / 1048576.0;
             _status.Text =
                 $"지금 {engine.Now:HH:mm:ss} · 종료 {engine.EndAt:HH:mm:ss} · 상태 {d.State} ({Palette.Label(d.State)})\n" +
                 $"남은 시간 {Ui.Clock(d.Remaining)} · 다음 판단 {d.NextChangeAt?.ToString("HH:mm:ss") ?? "—"}\n" +
