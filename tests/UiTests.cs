@@ -61,6 +61,25 @@ public class UiTests
     }, CancellationToken.None);
 
     [Fact]
+    public async Task Company_popup_tells_tomorrow_in_the_organisations_clock()
+    {
+        var (server, url) = await ServerTests.StartServer("--Org:TimeZone=Asia/Seoul");   // 02:00 there at 17:00 UTC here
+        var (_, clock, _) = AgentTests.Make();
+        var agent = new Agent(clock, new AppSettings(), new DryRunLockActuator(_ => { }), new ServerLink(url, null));
+        await agent.HeartbeatAsync();
+        await server.StopAsync();
+        var texts = await Session.Dispatch(() =>
+        {
+            var popup = new TrayPopup(new OverlayHost(agent).Primary, agent.Engine, agent.Offer, agent.Info, _ => { }, () => { },
+                () => { }, () => { }, () => { }, () => { });
+            popup.Show();
+            return popup.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToList();
+        }, CancellationToken.None);
+        Assert.Contains("퇴근까지 (18:00)", texts);   // today's 18:00 in Seoul, not "내일"
+        Assert.Contains("→ 18:15 까지", texts);
+    }
+
+    [Fact]
     public Task Cover_fills_every_screen_and_diagnostics_buttons_drive_the_engine() => Session.Dispatch(() =>
     {
         var (agent, clock, locks) = AgentTests.Make();

@@ -224,8 +224,8 @@ internal static class Ui
             }
             var end = p.PreviewEnd(selected);
             // The end time gets a "tomorrow" prefix whenever its date differs from today's date as
-            // given by Now. For example, picking 2 hr at 23:10 shows "→ tomorrow 01:10".
-            untilText.Text = Until((end.Date != Now().Date ? L.T("내일 ", "tomorrow ") : "") + end.ToString(fmt));
+            // given by Now in the end's own clock. For example, picking 2 hr at 23:10 shows "→ tomorrow 01:10".
+            untilText.Text = Until((end.Date != Now().ToOffset(end.Offset).Date ? L.T("내일 ", "tomorrow ") : "") + end.ToString(fmt));
             left.Text = p.Note(selected);
             goBtn.Content = p.GoText(selected);
         }

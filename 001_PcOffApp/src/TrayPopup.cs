@@ -158,8 +158,8 @@ internal sealed class TrayPopup : Window
                   : d.State == AgentState.Locked ? L.T("잠김", "Locked")
                   : demo ? Ui.Clock(d.Remaining)
                   : $"{(int)d.Remaining.TotalHours}:{d.Remaining.Minutes:00}";
-        // A lock time on a later day carries "tomorrow" or the day's name.
-        var daysAhead = _engine.LockAt.Date - _engine.Now.Date;
+        // A lock time on a later day, in the lock time's own clock, carries "tomorrow" or the day's name.
+        var daysAhead = _engine.LockAt.Date - _engine.Now.ToOffset(_engine.LockAt.Offset).Date;
         string when = (daysAhead.Days == 1 ? L.T("내일 ", "tomorrow ")
                            : daysAhead.Days > 1 ? Ui.DayName(_engine.LockAt) + " "
                            : "")
