@@ -52,6 +52,21 @@ public class RequestTests
         await demo.HeartbeatAsync();
         Assert.Equal((RequestStatus.Rejected, 45), (demo.Request!.Status, demo.Policy!.WeekUsedMinutes));
 
+        // from the cover: the time runs from the request, and an approval after it has passed keeps the lock, also after a restart
+        clock.Set(demo.Engine.EndAt.AddMinutes(10));
+        demo.Engine.Tick();
+        await demo.SendRequestAsync(TimeSpan.FromMinutes(15), "");
+        demo.SentView().MockApprove();
+        Assert.Equal(clock.Now.AddMinutes(15), demo.Engine.EndAt);
+        clock.Advance(TimeSpan.FromMinutes(16));
+        demo.Engine.Tick();
+        await demo.SendRequestAsync(TimeSpan.FromMinutes(15), "");
+        clock.Advance(TimeSpan.FromMinutes(20));
+        demo.SentView().MockApprove();
+        var again = new Agent(clock, new AppSettings(), new DryRunLockActuator(_ => { }), new ServerLink(url, null));
+        again.Engine.Tick();
+        Assert.Equal(AgentState.Locked, again.Engine.Current.State);
+
         await server.StopAsync();
         await demo.SendRequestAsync(TimeSpan.FromMinutes(15), "");
         Assert.NotNull(demo.RequestError);

@@ -106,13 +106,13 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
         Tick();
     }
 
-    /// ExtendFrom(승인된 신청은 신청한 때의 종료)에서 by 만큼 민다.
+    /// ExtendFrom(승인된 신청은 신청한 때의 ExtendFrom)에서 by 만큼 민다. 이미 지난 연장(늦은 승인)은 잠금 기록을 지우지 않는다.
     public void Extend(TimeSpan by, DateTimeOffset? from = null)
     {
         EndAt = (from ?? ExtendFrom) + by;
         ExtUsed++;
         ExtTotalMinutes += (int)Math.Ceiling(by.TotalMinutes);
-        LockedAt = null;
+        if (EndAt > Now) LockedAt = null;
         M0Log.Write($"[연장] {by.TotalMinutes:0.#}분 → 종료 {EndAt:HH:mm:ss} (오늘 {ExtUsed}회)");
         Save();
         Tick();

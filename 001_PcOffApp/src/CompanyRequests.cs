@@ -79,7 +79,7 @@ internal sealed partial class Agent
     /// 신청을 보낸다. 실패하면 RequestError 에 까닭.
     public async Task SendRequestAsync(TimeSpan span, string reason)
     {
-        var body = new ExtensionRequestBody(Guid.NewGuid(), (int)span.TotalMinutes, reason.Trim(), Engine.EndAt);
+        var body = new ExtensionRequestBody(Guid.NewGuid(), (int)span.TotalMinutes, reason.Trim(), Engine.ExtendFrom);
         var (decision, error) = Link is null ? default : await Link.SendExtensionAsync(body);
         RequestError = decision is null ? error?.Message ?? Unreachable : null;
         if (decision is not null)
@@ -99,7 +99,7 @@ internal sealed partial class Agent
         else RequestChanged?.Invoke();
     }
 
-    /// 결정: 승인이면 신청한 때의 종료에서 그만큼 늘리고(잠겼으면 덮개가 닫힌다) 이번 주에 센다.
+    /// 결정: 승인이면 신청한 때의 연장 시작(종료, 잠겼으면 신청 시각)에서 그만큼 늘리고(잠겼으면 덮개가 닫힌다) 이번 주에 센다.
     private void Decide(ExtensionDecision d, bool serverCounted)
     {
         if (Request is not { Status: RequestStatus.Pending } q || d.Id != q.Body.Id) return;
