@@ -13,8 +13,8 @@ public class AgentTests
     /// A first start: no saved day.
     internal static (Agent Agent, FakeClock Clock, List<string> Locks) Make(AppSettings? settings = null)
     {
-        Directory.CreateDirectory(M0Log.Folder);
-        File.Delete(Path.Combine(M0Log.Folder, "today.dat"));
+        Directory.CreateDirectory(Log.Folder);
+        File.Delete(Path.Combine(Log.Folder, "today.dat"));
         return Restart(new FakeClock(Start), settings);
     }
 
@@ -40,15 +40,15 @@ public class AgentTests
         }
         Assert.Equal([AgentState.WarningFirst, AgentState.WarningSecond, AgentState.WarningFinal, AgentState.Locked], seen);
         Assert.Single(locks);
-        Assert.Contains(M0Log.Snapshot(), l => l.Contains("WarningFinal → Locked"));
-        Assert.Contains("WarningFinal → Locked", File.ReadAllText(M0Log.FilePath));
+        Assert.Contains(Log.Snapshot(), l => l.Contains("WarningFinal → Locked"));
+        Assert.Contains("WarningFinal → Locked", File.ReadAllText(Log.FilePath));
     }
 
     [Fact]
     public void A_warning_already_due_at_start_is_reported_by_the_first_tick_after_subscribing()
     {
-        Directory.CreateDirectory(M0Log.Folder);
-        File.Delete(Path.Combine(M0Log.Folder, "today.dat"));   // a fresh day, started 4 minutes before its end
+        Directory.CreateDirectory(Log.Folder);
+        File.Delete(Path.Combine(Log.Folder, "today.dat"));   // a fresh day, started 4 minutes before its end
         var agent = new Agent(new FakeClock(Start.AddMinutes(56)), new AppSettings(), new DryRunLockActuator(_ => { }));
         var seen = new List<AgentState>();
         agent.Engine.StateChanged += (_, s) => seen.Add(s);   // as App does, after the agent is made

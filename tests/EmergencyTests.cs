@@ -34,7 +34,7 @@ public class EmergencyTests
 
         var notices = new List<string>();
         agent.Notice += notices.Add;
-        int Reported() => M0Log.Snapshot().Count(l => l.Contains("[비상] 서버에 알림"));
+        int Reported() => Log.Snapshot().Count(l => l.Contains("[비상] 서버에 알림"));
         var reported = Reported();
         view.Redeem(code[..3] + " " + code[3..], "Outage response", TimeSpan.FromMinutes(15));
         Assert.Equal((AgentState.WarningFirst, agent.Engine.Now.AddMinutes(15)), (agent.Engine.Current.State, agent.Engine.EndAt));

@@ -10,8 +10,8 @@ public class EnrollTests
 {
     static Agent Unregistered(ServerLink? link = null)
     {
-        Directory.CreateDirectory(M0Log.Folder);
-        File.Delete(Path.Combine(M0Log.Folder, "today.dat"));
+        Directory.CreateDirectory(Log.Folder);
+        File.Delete(Path.Combine(Log.Folder, "today.dat"));
         return new Agent(new FakeClock(AgentTests.Start), new AppSettings(), new DryRunLockActuator(_ => { }), link);
     }
 

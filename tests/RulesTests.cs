@@ -71,8 +71,8 @@ public class SettingsFileTests
     public void AppSettings_Load_clamps_what_the_file_holds()
     {
         var today = DateOnly.FromDateTime(DateTime.Now);
-        Directory.CreateDirectory(M0Log.Folder);
-        File.WriteAllText(Path.Combine(M0Log.Folder, "settings.json"), $$"""
+        Directory.CreateDirectory(Log.Folder);
+        File.WriteAllText(Path.Combine(Log.Folder, "settings.json"), $$"""
             { "Language": "fr", "Theme": "neon", "EndTime": "25:00", "Warnings": "1-2-3", "ExtPerDay": 9, "ExtMaxMinutes": 45,
               "Exceptions": [ { "Date": "{{today.AddDays(3):yyyy-MM-dd}}", "End": "20:00" },
                               { "Date": "{{today.AddDays(3):yyyy-MM-dd}}", "End": null },
@@ -88,6 +88,6 @@ public class SettingsFileTests
             Assert.Equal(new AppSettings.DayException(today.AddDays(3).ToString("yyyy-MM-dd"), null), only);
             Assert.Null(s.ExceptionMap[today.AddDays(3)]);
         }
-        finally { File.Delete(Path.Combine(M0Log.Folder, "settings.json")); }
+        finally { File.Delete(Path.Combine(Log.Folder, "settings.json")); }
     }
 }

@@ -21,7 +21,7 @@ public class ServerTests
     public async Task Heartbeat_keeps_the_policy_applies_the_server_clock_after_two_answers_and_sees_offline()
     {
         var (server, url) = await StartServer("--Org:Name=Acme");
-        File.Delete(Path.Combine(M0Log.Folder, "clock.dat"));
+        File.Delete(Path.Combine(Log.Folder, "clock.dat"));
         var behind = () => DateTimeOffset.Now.AddHours(-1);   // this PC's clock is an hour slow
         var agent = new Agent(new ServerSyncedClock(behind), new AppSettings(), new DryRunLockActuator(_ => { }), new ServerLink(url, null));
 

@@ -24,7 +24,7 @@ public class SettingsTests
             var saved = AppSettings.Load();
             Assert.Equal(("en", "dark"), (saved.Language, saved.Theme));
         }
-        finally { L.En = false; File.Delete(Path.Combine(M0Log.Folder, "settings.json")); }
+        finally { L.En = false; File.Delete(Path.Combine(Log.Folder, "settings.json")); }
     }
 
     [Fact]
@@ -63,8 +63,8 @@ public class SettingsTests
     [Fact]
     public void Date_exceptions_add_and_remove_with_their_refusals_and_move_today()
     {
-        Directory.CreateDirectory(M0Log.Folder);
-        File.Delete(Path.Combine(M0Log.Folder, "today.dat"));
+        Directory.CreateDirectory(Log.Folder);
+        File.Delete(Path.Combine(Log.Folder, "today.dat"));
         var today = DateOnly.FromDateTime(DateTime.Now);
         var clock = new FakeClock(new DateTimeOffset(today.ToDateTime(new TimeOnly(10, 0)), TimeZoneInfo.Local.GetUtcOffset(today.ToDateTime(new TimeOnly(10, 0)))));
         var (agent, _, _) = Restart(clock, new AppSettings { LockWeekends = true });
@@ -85,14 +85,14 @@ public class SettingsTests
         Assert.NotNull(host.SetException(today.AddDays(30), null, false).Result);
         Assert.Null(host.SetException(today.AddDays(1), null, false).Result);   // the same date is replaced
         Assert.Equal(AppSettings.MaxExceptions, AppSettings.Load().Exceptions.Count);
-        File.Delete(Path.Combine(M0Log.Folder, "settings.json"));
+        File.Delete(Path.Combine(Log.Folder, "settings.json"));
     }
 
     [Fact]
     public void My_records_with_no_server_known_opens_nothing_and_says_so()
     {
         HostOf(Make().Agent).OpenWeb("me");
-        Assert.Contains(M0Log.Snapshot(), l => l.Contains("[웹] 서버 주소를 모름"));
+        Assert.Contains(Log.Snapshot(), l => l.Contains("[웹] 서버 주소를 모름"));
     }
 
     [Fact]

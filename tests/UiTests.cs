@@ -92,11 +92,11 @@ public class UiTests
         Click(Find(diagnostics, "T3 지금 잠금 (모의)"));
         Assert.Single(locks);
         Click(Find(diagnostics, "T2 모든 모니터 덮개 10초"));
-        Assert.Contains(M0Log.Snapshot(), l => l.Contains($"[덮개] 모니터 {overlays.Screens.Count}대 덮음"));
+        Assert.Contains(Log.Snapshot(), l => l.Contains($"[덮개] 모니터 {overlays.Screens.Count}대 덮음"));
         Click(Find(diagnostics, "덮개 모두 닫기"));
         Click(Find(diagnostics, "기본 일정으로 (오늘 18:00)"));
         Assert.Equal(AgentTests.Start.AddHours(1), agent.Engine.EndAt);
-        Assert.Contains(M0Log.Snapshot(), l => l.Contains("[덮개] 모두 닫음 — 진단 창 버튼"));
+        Assert.Contains(Log.Snapshot(), l => l.Contains("[덮개] 모두 닫음 — 진단 창 버튼"));
         diagnostics.Close();
     }, CancellationToken.None);
 }

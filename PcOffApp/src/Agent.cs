@@ -63,7 +63,7 @@ internal sealed partial class Agent
         Join(link);
         // 같은 부팅 안의 재시작이면 첫 서버 응답 전에도 저장된 보정값을 쓴다.
         if (clock is ServerSyncedClock synced && ClockStore.Load() is { } anchor)
-            M0Log.Write("[시계] 저장된 서버 기준 " + (synced.Restore(anchor, ClockStore.BootId() ?? "") ? "복원" : "버림(다른 부팅)"));
+            Log.Write("[시계] 저장된 서버 기준 " + (synced.Restore(anchor, ClockStore.BootId() ?? "") ? "복원" : "버림(다른 부팅)"));
         Engine = new AgentEngine(clock, Rules, EditionCode, Zone);
         Engine.StateChanged += (_, now) =>
         {
@@ -76,7 +76,7 @@ internal sealed partial class Agent
     public void OnSession(SessionChange c)
     {
         if (c is not (SessionChange.Unlock or SessionChange.Logon)) return;
-        M0Log.Write($"[세션] {c} — 다시 판정");
+        Log.Write($"[세션] {c} — 다시 판정");
         Engine.Tick();
     }
 
@@ -111,7 +111,7 @@ internal sealed partial class Agent
         Join(new ServerLink(server, ok.Token));
         Policy = null;   // 정책은 새 연결의 첫 하트비트에서 다시 받는다
 
-        M0Log.Write($"[등록] {server.Authority} 에 {ok.Edition} 판으로 등록됨 — {deviceName}");
+        Log.Write($"[등록] {server.Authority} 에 {ok.Edition} 판으로 등록됨 — {deviceName}");
         (Engine.Edition, Engine.Zone) = (EditionCode, Zone);
         if (Edition != before)
         {
@@ -131,7 +131,7 @@ internal sealed partial class Agent
     public void LockNow(string reason)
     {
         var r = Actuator.Lock(reason);
-        M0Log.Write($"[잠금] {(Actuator.IsReal ? "실제" : "모의")} — 요청 {r.Requested}, {r.Detail}");
+        Log.Write($"[잠금] {(Actuator.IsReal ? "실제" : "모의")} — 요청 {r.Requested}, {r.Detail}");
     }
 
     /// 시연: 90초 뒤 퇴근, 경고 60·30·10초 전.
@@ -163,7 +163,7 @@ internal sealed partial class Agent
             GoText: span => L.T($"{Ui.Span(span)} 연장", $"Extend {Ui.Span(span)}"),
             Apply: span =>
             {
-                M0Log.Write($"[연장] {where}에서 {Ui.Span(span)}");
+                Log.Write($"[연장] {where}에서 {Ui.Span(span)}");
                 e.Extend(span);
             },
             Blocked: left > 0 ? null : L.T("오늘 사용 연장을 다 썼어요", "You've used all of today's extensions"),
@@ -178,7 +178,7 @@ internal sealed partial class Agent
         var setting = Environment.GetEnvironmentVariable("PCOFF_SERVER");
         if (string.IsNullOrWhiteSpace(setting)) return null;
         if (EnrollClient.AllowedServer(setting, out var uri)) return new ServerLink(uri!, null);
-        M0Log.Write("[서버] PCOFF_SERVER 주소를 받지 않음(https 또는 로컬 http 만): " + setting);
+        Log.Write("[서버] PCOFF_SERVER 주소를 받지 않음(https 또는 로컬 http 만): " + setting);
         return null;
     }
 
@@ -198,7 +198,7 @@ internal sealed partial class Agent
         if (_clock is not ServerSyncedClock synced) return;
         var (state, adjust) = synced.Sync(r.ServerTime, watch.Elapsed);
         if (state != _lastSync || adjust.Duration() >= TimeSpan.FromSeconds(1))
-            M0Log.Write($"[시계] 서버 시각 맞춤 {state} ({adjust.TotalSeconds:+0.#;-0.#;0}초)");
+            Log.Write($"[시계] 서버 시각 맞춤 {state} ({adjust.TotalSeconds:+0.#;-0.#;0}초)");
         _lastSync = state;
         if (state != ClockSync.Applied) return;
         if (synced.Export(ClockStore.BootId() ?? "") is { } anchor) ClockStore.Save(anchor);
@@ -213,7 +213,7 @@ internal sealed partial class Agent
         Engine.Zone = Zone;
         var (next, steps) = Rules(Engine.Now);
         var plan = Plan(next, steps);
-        M0Log.Write($"[정책] 회사 종료 {OrgEndTime} ({OrgTimeZone}) — 오늘은 {plan}");
+        Log.Write($"[정책] 회사 종료 {OrgEndTime} ({OrgTimeZone}) — 오늘은 {plan}");
         if (plan == RuleChange.Apply) Engine.MoveEnd(next, steps);
     }
 
@@ -265,7 +265,7 @@ internal sealed partial class Agent
         (Settings.EndTime, Settings.Warnings, Settings.ExtPerDay, Settings.ExtMaxMinutes, Settings.LockWeekends) =
             (end.Trim(), warnings, perDay, max, weekends);
         Settings.Save();
-        M0Log.Write($"[설정] 내 규칙 저장 — {Settings.DaysLabel} {Settings.EndTime}, 경고 {warnings}, 하루 {perDay}회, 회당 {max}분 ({plan})");
+        Log.Write($"[설정] 내 규칙 저장 — {Settings.DaysLabel} {Settings.EndTime}, 경고 {warnings}, 하루 {perDay}회, 회당 {max}분 ({plan})");
         // 저장하면 시연 일정은 끝난다.
         if (IsDemo) ResetDefault();
         else if (plan == RuleChange.Apply) Engine.MoveEnd(next, steps);
@@ -298,7 +298,7 @@ internal sealed partial class Agent
             if (plan == RuleChange.Apply) Engine.MoveEnd(next, Settings.Steps);
         }
         Settings.Save();
-        M0Log.Write($"[설정] 예외 {(remove ? "뺌" : "넣음")} {key} {end?.ToString("HH:mm") ?? "잠그지 않음"}");
+        Log.Write($"[설정] 예외 {(remove ? "뺌" : "넣음")} {key} {end?.ToString("HH:mm") ?? "잠그지 않음"}");
         return (null, remove ? L.T($"{date:MM-dd} 예외를 뺐어요.", $"Removed {date:MM-dd}.")
             : L.T($"{date:MM-dd} 예외를 넣었어요.", $"Added {date:MM-dd}."));
 
@@ -332,9 +332,9 @@ internal sealed partial class Agent
     /// 서버의 웹 페이지를 브라우저로 연다. 서버를 모르면 기록만.
     public void OpenWeb(string path)
     {
-        if (Server is null) { M0Log.Write($"[웹] 서버 주소를 모름 — {path} 페이지를 열지 않음"); return; }
+        if (Server is null) { Log.Write($"[웹] 서버 주소를 모름 — {path} 페이지를 열지 않음"); return; }
         var url = new Uri(Server, path).ToString();
-        M0Log.Write("[웹] " + url);
+        Log.Write("[웹] " + url);
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
     }
 

@@ -46,7 +46,7 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
     {
         var (regular, steps) = Rules(Now);
         var r = WorkDay.Decide(saved, Edition, regular, Now, Zone);
-        M0Log.Write($"[하루] 시작 판단 {r.Kind}" + (r.Kind == ResumeKind.None ? "" : $" {r.EndAt:yyyy-MM-dd HH:mm:ss}"));
+        Log.Write($"[하루] 시작 판단 {r.Kind}" + (r.Kind == ResumeKind.None ? "" : $" {r.EndAt:yyyy-MM-dd HH:mm:ss}"));
         // 판정은 하지 않는다: 시작의 첫 틱이(구독한 뒤) 이미 온 경고도 바뀜으로 알린다.
         if (saved is null || r.Kind == ResumeKind.None) { Schedule(regular, steps, tick: false); return; }
         Steps = steps;
@@ -76,7 +76,7 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
         Current = d;
         if (d.State != before.State)
         {
-            M0Log.Write($"[상태] {before.State} → {d.State} (종료 {EndAt:HH:mm:ss}, 남은 {d.Remaining:hh\\:mm\\:ss})");
+            Log.Write($"[상태] {before.State} → {d.State} (종료 {EndAt:HH:mm:ss}, 남은 {d.Remaining:hh\\:mm\\:ss})");
             if (d.State == AgentState.Locked) { LockedAt ??= Now; Save(); }
             StateChanged?.Invoke(before.State, d.State);
         }
@@ -91,7 +91,7 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
         ExtUsed = ExtTotalMinutes = 0;
         UsedCodes = [];
         LockedAt = StoppedUntil = null;
-        M0Log.Write($"[일정] 종료 {end:yyyy-MM-dd HH:mm:ss}");
+        Log.Write($"[일정] 종료 {end:yyyy-MM-dd HH:mm:ss}");
         Save();
         if (tick) Tick();
     }
@@ -101,7 +101,7 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
     {
         EndAt = BaseEnd = end;
         Steps = steps;
-        M0Log.Write($"[일정] 오늘 종료를 {end:yyyy-MM-dd HH:mm:ss} 로");
+        Log.Write($"[일정] 오늘 종료를 {end:yyyy-MM-dd HH:mm:ss} 로");
         Save();
         Tick();
     }
@@ -113,7 +113,7 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
         ExtUsed++;
         ExtTotalMinutes += (int)Math.Ceiling(by.TotalMinutes);
         if (EndAt > Now) LockedAt = null;
-        M0Log.Write($"[연장] {by.TotalMinutes:0.#}분 → 종료 {EndAt:HH:mm:ss} (오늘 {ExtUsed}회)");
+        Log.Write($"[연장] {by.TotalMinutes:0.#}분 → 종료 {EndAt:HH:mm:ss} (오늘 {ExtUsed}회)");
         Save();
         Tick();
     }
@@ -123,7 +123,7 @@ internal sealed class AgentEngine(IClock clock, Func<DateTimeOffset, (DateTimeOf
     {
         StoppedUntil = until;
         LockedAt = null;
-        M0Log.Write($"[그만] {until:yyyy-MM-dd HH:mm} 까지 잠그지 않음");
+        Log.Write($"[그만] {until:yyyy-MM-dd HH:mm} 까지 잠그지 않음");
         Save();
         Tick();
     }

@@ -35,12 +35,12 @@ internal sealed class App : Application
         var settings = AppSettings.Load();
         L.En = settings.Language == "en";
         ApplyTheme(settings.Theme);
-        M0Log.Write($"[시작] PCOFF {BuildInfo.Version} — 기록 {M0Log.FilePath}");
+        Log.Write($"[시작] PCOFF {BuildInfo.Version} — 기록 {Log.FilePath}");
 
         var clock = new ServerSyncedClock();
         Ui.Now = () => clock.Now;
         ILockActuator actuator = Environment.GetEnvironmentVariable("PCOFF_REAL_LOCK") != "1"
-            ? new DryRunLockActuator(M0Log.Write)
+            ? new DryRunLockActuator(Log.Write)
             : OperatingSystem.IsWindows() ? new WindowsLockActuator() : new SessionLockStandIn();
         _idle = OperatingSystem.IsWindows() ? new WindowsIdleSource() : new IdleStandIn();
         var device = DeviceStore.Load();
@@ -109,7 +109,7 @@ internal sealed class App : Application
 
     private void Quit()
     {
-        M0Log.Write("[끝] 사용자가 끝내기");
+        Log.Write("[끝] 사용자가 끝내기");
         (ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
     }
 }

@@ -31,7 +31,7 @@ internal sealed class AppSettings
     [JsonIgnore]
     public string DaysLabel => LockWeekends ? L.T("매일", "every day") : L.T("평일", "weekdays");
 
-    private static string FilePath => Path.Combine(M0Log.Folder, "settings.json");
+    private static string FilePath => Path.Combine(Log.Folder, "settings.json");
 
     [JsonIgnore]
     public TimeOnly End => TimeOnly.TryParseExact(EndTime, "HH:mm", out var time) ? time : new(18, 0);
@@ -68,7 +68,7 @@ internal sealed class AppSettings
         }
         catch (Exception e)
         {
-            M0Log.Write("[설정] 읽기 실패 — 기본값으로 시작: " + e.Message);
+            Log.Write("[설정] 읽기 실패 — 기본값으로 시작: " + e.Message);
             return new AppSettings();
         }
     }
@@ -79,10 +79,10 @@ internal sealed class AppSettings
         {
             // Clamping before writing keeps the file within the same ranges Load enforces.
             Clamp();
-            Directory.CreateDirectory(M0Log.Folder);
+            Directory.CreateDirectory(Log.Folder);
             File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         }
-        catch (Exception e) { M0Log.Write("[설정] 저장 실패: " + e.Message); } // 저장 실패해도 앱은 뜬다
+        catch (Exception e) { Log.Write("[설정] 저장 실패: " + e.Message); } // 저장 실패해도 앱은 뜬다
     }
 
     private void Clamp()

@@ -18,7 +18,7 @@ internal static class ClockStore
     /// unreadable, and Load then falls back to the PC clock.
     /// </summary>
     private static readonly byte[] Entropy = "PcOff.Clock.v1"u8.ToArray();
-    private static string PathName => Path.Combine(M0Log.Folder, "clock.dat");
+    private static string PathName => Path.Combine(Log.Folder, "clock.dat");
 
     /// 부팅 식별값. 레지스트리의 PrefetchParameters\BootId를 읽고, 못 읽으면 null.
     public static string? BootId()
@@ -46,7 +46,7 @@ internal static class ClockStore
         }
         catch (Exception ex)
         {
-            M0Log.Write("[시계] 저장된 서버 기준을 읽지 못함(" + ex.GetType().Name + ") — PC 시계로 시작, 첫 하트비트에서 맞춤");
+            Log.Write("[시계] 저장된 서버 기준을 읽지 못함(" + ex.GetType().Name + ") — PC 시계로 시작, 첫 하트비트에서 맞춤");
             return null;
         }
     }
@@ -55,7 +55,7 @@ internal static class ClockStore
     {
         try
         {
-            Directory.CreateDirectory(M0Log.Folder);
+            Directory.CreateDirectory(Log.Folder);
             var sealed_ = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(a), Entropy,
                 DataProtectionScope.CurrentUser);
             // The full blob goes to a temp file first and is then moved over the old one, so a
@@ -67,7 +67,7 @@ internal static class ClockStore
         catch (Exception ex)
         {
             // A failed save is only logged; the next heartbeat can still supply a fresh anchor.
-            M0Log.Write("[시계] 서버 기준 저장 실패 " + ex.GetType().Name);
+            Log.Write("[시계] 서버 기준 저장 실패 " + ex.GetType().Name);
         }
     }
 

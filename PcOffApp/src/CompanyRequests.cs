@@ -85,7 +85,7 @@ internal sealed partial class Agent
         if (decision is not null)
         {
             Request = new CompanyRequest(body, Engine.Now, RequestStatus.Pending);
-            M0Log.Write($"[신청] {body.Minutes}분 보냄 ({body.Id})");
+            Log.Write($"[신청] {body.Minutes}분 보냄 ({body.Id})");
         }
         RequestChanged?.Invoke();
     }
@@ -110,7 +110,7 @@ internal sealed partial class Agent
             _ => RequestStatus.Rejected,
         };
         Request = q with { Status = status, Note = d.Note };
-        M0Log.Write($"[신청] {q.Body.Minutes}분 {status} — {d.DecidedBy} {d.Note}");
+        Log.Write($"[신청] {q.Body.Minutes}분 {status} — {d.DecidedBy} {d.Note}");
         if (status == RequestStatus.Approved)
         {
             Engine.Extend(TimeSpan.FromMinutes(q.Body.Minutes), q.Body.FromEnd);

@@ -12,7 +12,7 @@ namespace PcOff.App;
 internal static class DayStore
 {
     private static readonly byte[] Entropy = "PcOff.Day.v1"u8.ToArray();
-    private static string PathName => Path.Combine(M0Log.Folder, "today.dat");
+    private static string PathName => Path.Combine(Log.Folder, "today.dat");
 
     /// 시각이 2020~2100년 밖이거나 연장 횟수·분이 범위를 벗어나면 변조로 보고 버린다.
     public static SavedDay? Load()
@@ -35,7 +35,7 @@ internal static class DayStore
         {
             // Unreadable and out-of-range records both end in null, and the caller uses the normal
             // schedule.
-            M0Log.Write("[하루] 오늘 상태를 읽지 못함(" + ex.GetType().Name + ") — 평소 일정으로");
+            Log.Write("[하루] 오늘 상태를 읽지 못함(" + ex.GetType().Name + ") — 평소 일정으로");
         }
         return null;
     }
@@ -44,7 +44,7 @@ internal static class DayStore
     {
         try
         {
-            Directory.CreateDirectory(M0Log.Folder);
+            Directory.CreateDirectory(Log.Folder);
             var sealed_ = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(d), Entropy,
                 DataProtectionScope.CurrentUser);
             // The write goes to a temp file and is then moved over the old one, so a reboot
@@ -55,7 +55,7 @@ internal static class DayStore
         }
         catch (Exception ex)
         {
-            M0Log.Write("[하루] 오늘 상태 저장 실패 " + ex.GetType().Name);
+            Log.Write("[하루] 오늘 상태 저장 실패 " + ex.GetType().Name);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace PcOff.App;
 /// </summary>
 internal static class DeviceStore
 {
-    public static string PathName => Path.Combine(M0Log.Folder, "device.dat");
+    public static string PathName => Path.Combine(Log.Folder, "device.dat");
 
     private static readonly byte[] Entropy = "PcOff.Device.v1"u8.ToArray();
 
@@ -27,12 +27,12 @@ internal static class DeviceStore
             // AllowedServer, so a tampered or hand-edited file counts as unregistered.
             if (id is not null && id.Secret is { Length: 32 } && !string.IsNullOrWhiteSpace(id.Token)
                 && EnrollClient.AllowedServer(id.ServerBase ?? "", out _)) return id;
-            M0Log.Write("[등록] 기기 정보 모양이 맞지 않음 — 등록 안 된 것으로");
+            Log.Write("[등록] 기기 정보 모양이 맞지 않음 — 등록 안 된 것으로");
             return null;
         }
         catch (Exception ex)
         {
-            M0Log.Write("[등록] 기기 정보를 읽지 못함(" + ex.GetType().Name + ") — 등록 안 된 것으로");
+            Log.Write("[등록] 기기 정보를 읽지 못함(" + ex.GetType().Name + ") — 등록 안 된 것으로");
             return null;
         }
     }
@@ -41,7 +41,7 @@ internal static class DeviceStore
     {
         // Unlike the other stores, Save does not catch errors, so a write or DPAPI failure reaches
         // the caller.
-        Directory.CreateDirectory(M0Log.Folder);
+        Directory.CreateDirectory(Log.Folder);
         var plain = JsonSerializer.SerializeToUtf8Bytes(id);
         var sealed_ = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
         var tmp = PathName + ".tmp";

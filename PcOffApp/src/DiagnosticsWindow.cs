@@ -10,7 +10,7 @@ using PcOff.Core;
 
 namespace PcOff.App;
 
-/// <summary>M0 진단 창 — 내부용. 현재 상태 + 시험 기록 + 시험 버튼.</summary>
+/// <summary>진단 창 — 내부용. 현재 상태 + 시험 기록 + 시험 버튼.</summary>
 internal sealed class DiagnosticsWindow : Window
 {
     private readonly TextBlock _status;
@@ -48,7 +48,7 @@ internal sealed class DiagnosticsWindow : Window
         // The label says whether this lock button really locks the PC or only simulates it.
         Add(lockActuator.IsReal ? "T3 지금 잠금 (실제!)" : "T3 지금 잠금 (모의)", lockNow);
         Add("덮개 모두 닫기", () => overlays.CloseAll("진단 창 버튼"));
-        Add("로그 폴더 열기", () => Process.Start(new ProcessStartInfo(M0Log.Folder) { UseShellExecute = true }));
+        Add("로그 폴더 열기", () => Process.Start(new ProcessStartInfo(Log.Folder) { UseShellExecute = true }));
 
         var root = new StackPanel { Margin = new Thickness(18), Spacing = 12 };
         root.Children.Add(Ui.Text("M0 기술 시험 — 진단", 20, FontWeight.Bold));
@@ -59,17 +59,17 @@ internal sealed class DiagnosticsWindow : Window
         root.Children.Add(new Border { Background = Palette.B(Palette.Surface2), BorderBrush = Palette.B(Palette.Line),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(12), Child = _status });
         root.Children.Add(buttons);
-        root.Children.Add(Ui.Text($"기록 ({M0Log.FilePath})", 12, fg: Palette.B(Palette.Ink2)));
+        root.Children.Add(Ui.Text($"기록 ({Log.FilePath})", 12, fg: Palette.B(Palette.Ink2)));
         root.Children.Add(_log);
         Content = new ScrollViewer { Content = root };
 
         // The earlier lines are loaded before subscribing to Logged; a line logged in between
         // could be missed.
-        _log.Text = string.Join(Environment.NewLine, M0Log.Snapshot());
-        M0Log.Logged += OnLogged;
+        _log.Text = string.Join(Environment.NewLine, Log.Snapshot());
+        Log.Logged += OnLogged;
         // Unsubscribing on close keeps the static log event from holding the closed window and
         // writing to it.
-        Closed += (_, _) => M0Log.Logged -= OnLogged;
+        Closed += (_, _) => Log.Logged -= OnLogged;
 
         void Refresh(Decision d)
         {

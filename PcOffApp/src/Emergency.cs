@@ -45,12 +45,12 @@ internal sealed partial class Agent
             return L.T("이미 쓴 코드예요 — 비상 해제는 하루 한 번", "That code was already used — one release a day");
         if (!EmergencyCode.Verify(Secret, date, code))
         {
-            M0Log.Write("[비상] 코드가 맞지 않음");
+            Log.Write("[비상] 코드가 맞지 않음");
             return L.T("코드가 맞지 않아요 — 오늘의 6자리 코드를 넣어 주세요", "That code isn't right — enter today's 6-digit code");
         }
         Engine.UsedCodes.Add(normalized!);
         Engine.Extend(span);
-        M0Log.Write($"[비상] 코드로 {Ui.Span(span)} 해제 ({category})");
+        Log.Write($"[비상] 코드로 {Ui.Span(span)} 해제 ({category})");
         _ = ReportAsync(new EmergencyRedeemBody(Guid.NewGuid(), date, Engine.Now, (int)span.TotalMinutes,
             EmergencyReasonCategories.Normalize(category)));
         return L.T($"해제했어요 — {Engine.EndAt:HH:mm} 까지", $"Released — until {Engine.EndAt:HH:mm}");
@@ -59,11 +59,11 @@ internal sealed partial class Agent
     private async Task ReportAsync(EmergencyRedeemBody body)
     {
         var (accepted, needsManual) = Link is null ? default : await Link.RedeemAsync(body);
-        if (accepted) M0Log.Write("[비상] 서버에 알림");
-        else if (!needsManual) M0Log.Write("[비상] 서버에 알리지 못함 — 해제는 그대로");
+        if (accepted) Log.Write("[비상] 서버에 알림");
+        else if (!needsManual) Log.Write("[비상] 서버에 알리지 못함 — 해제는 그대로");
         else
         {
-            M0Log.Write("[비상] 서버가 받지 않음 — 수동 확인 필요");
+            Log.Write("[비상] 서버가 받지 않음 — 수동 확인 필요");
             Notice?.Invoke(L.T("서버가 이 비상 해제를 받지 않았어요. 관리자가 확인합니다 — 해제는 그대로예요.",
                 "The server didn't accept this emergency release. Your admin will check it — the release stands."));
         }

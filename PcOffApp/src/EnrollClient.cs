@@ -69,7 +69,7 @@ internal static class EnrollClient
         {
             // Timeouts, DNS and TLS failures, and a JSON error on the 409 body or on the success
             // body all land here as "offline".
-            M0Log.Write("[등록] 서버에 닿지 못함(" + ex.GetType().Name + ")");
+            Log.Write("[등록] 서버에 닿지 못함(" + ex.GetType().Name + ")");
             return new Result(null, new ApiError("offline", L.T(
                 "서버에 연결하지 못했습니다 — 주소와 인터넷을 확인하세요",
                 "Couldn't reach the server — check the address and your connection")), null);

@@ -29,7 +29,7 @@ internal sealed class OverlayHost(Agent agent)
     public void Cover(string why)
     {
         if (_covers.Count > 0) return;
-        M0Log.Write($"[덮개] 모니터 {Screens.Count}대 덮음 — {why}");
+        Log.Write($"[덮개] 모니터 {Screens.Count}대 덮음 — {why}");
         foreach (var s in Screens)
         {
             var w = new Window
@@ -55,7 +55,7 @@ internal sealed class OverlayHost(Agent agent)
     public void CloseAll(string why)
     {
         if (_covers.Count == 0) return;
-        M0Log.Write($"[덮개] 모두 닫음 — {why}");
+        Log.Write($"[덮개] 모두 닫음 — {why}");
         foreach (var w in _covers.ToList()) w.Close();
         _covers.Clear();
     }

@@ -91,7 +91,7 @@ internal sealed class ServerLink
             // and RedeemAsync reports needsManual false.
             if ((int)resp.StatusCode >= 500)
             {
-                M0Log.Write($"[서버] {path} 서버 오류 {(int)resp.StatusCode}");
+                Log.Write($"[서버] {path} 서버 오류 {(int)resp.StatusCode}");
                 SetOnline(false, $"서버 오류 {(int)resp.StatusCode}");
                 return default;
             }
@@ -100,7 +100,7 @@ internal sealed class ServerLink
             // is why IsAuthError also matches "401".
             try { err = await resp.Content.ReadFromJsonAsync<ApiError>(); } catch { }
             err ??= new ApiError(((int)resp.StatusCode).ToString(), resp.ReasonPhrase ?? "");
-            M0Log.Write($"[서버] {path} 거절 {(int)resp.StatusCode} {err.Error}");
+            Log.Write($"[서버] {path} 거절 {(int)resp.StatusCode} {err.Error}");
             if (resp.StatusCode == HttpStatusCode.Unauthorized)
             {
                 SetOnline(false, err.Error == "device_revoked" ? "기기 등록 해제됨" : "토큰 거절");
@@ -125,7 +125,7 @@ internal sealed class ServerLink
         // listeners.
         if (_online == on) return;
         _online = on;
-        M0Log.Write(on
+        Log.Write(on
             ? "[서버] 연결됨 " + BaseUri.Authority
             : $"[서버] 연결 안 됨 {BaseUri.Authority} ({why ?? "거절"}) — [시험판] 버튼·비상 해제로 계속(잠그는 쪽으로 바뀌지 않음)");
         OnlineChanged?.Invoke(on);

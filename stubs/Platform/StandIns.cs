@@ -23,8 +23,8 @@ internal sealed class SessionEventsStandIn : ISessionEvents
 
     public SessionEventsStandIn()
     {
-        Directory.CreateDirectory(M0Log.Folder);
-        _watch = new FileSystemWatcher(M0Log.Folder, "session") { EnableRaisingEvents = true };
+        Directory.CreateDirectory(Log.Folder);
+        _watch = new FileSystemWatcher(Log.Folder, "session") { EnableRaisingEvents = true };
         _watch.Changed += (_, e) => Raise(e.FullPath);
         _watch.Created += (_, e) => Raise(e.FullPath);
     }

@@ -5,10 +5,10 @@ using System.IO;
 namespace PcOff.App;
 
 /// <summary>
-/// M0 기록. 사용자별 앱 데이터 폴더(settings.json, device.dat, today.dat, clock.dat 이 있는 곳)의 로그 파일에
+/// 앱의 기록. 사용자별 앱 데이터 폴더(settings.json, device.dat, today.dat, clock.dat 이 있는 곳)의 로그 파일에
 /// 시각을 붙여 덧붙이고, 진단 창을 위해 메모리에도 남기고 Logged 로 알린다.
 /// </summary>
-internal static class M0Log
+internal static class Log
 {
     private static readonly List<string> Lines = [];
     private static readonly object Gate = new();
