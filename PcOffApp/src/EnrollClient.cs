@@ -41,7 +41,7 @@ internal static class EnrollClient
             if (oldToken is not null)
                 http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", oldToken);
 
-            using var res = await http.PostAsJsonAsync("/api/v1/devices/enroll", req);
+            using var res = await http.PostAsJsonAsync(AgentApi.Enroll, req);
             if (res.IsSuccessStatusCode)
                 return new Result(await res.Content.ReadFromJsonAsync<EnrollResponse>(), null, null);
 

@@ -40,19 +40,19 @@ internal sealed class ServerLink
         var handler = new HttpClientHandler { AllowAutoRedirect = false };
         _http = new HttpClient(handler) { BaseAddress = baseUri, Timeout = TimeSpan.FromSeconds(5) };
         _http.DefaultRequestHeaders.Authorization =
-            new AuthenticationHeaderValue("Bearer", token ?? "pcoff-demo-device-token");
+            new AuthenticationHeaderValue("Bearer", token ?? AgentApi.DemoDeviceToken);
     }
 
     public async Task<HeartbeatResponse?> HeartbeatAsync(int policyVersion, string agentVersion)
     {
         var (ok, body, _) = await PostAsync<HeartbeatResponse>(
-            "/api/v1/agent/heartbeat", new HeartbeatRequest(policyVersion, agentVersion, DateTimeOffset.Now));
+            AgentApi.Heartbeat, new HeartbeatRequest(policyVersion, agentVersion, DateTimeOffset.Now));
         return ok ? body : null;
     }
 
     public async Task<(ExtensionDecision? decision, ApiError? error)> SendExtensionAsync(ExtensionRequestBody b)
     {
-        var (ok, dec, err) = await PostAsync<ExtensionDecision>("/api/v1/agent/extension-requests", b);
+        var (ok, dec, err) = await PostAsync<ExtensionDecision>(AgentApi.Extensions, b);
         return ok ? (dec, null) : (null, err);
     }
 
@@ -66,7 +66,7 @@ internal sealed class ServerLink
     /// `needsManual` = 인증 오류가 아닌 거절.
     public async Task<(bool accepted, bool needsManual)> RedeemAsync(EmergencyRedeemBody b)
     {
-        var (ok, _, err) = await PostAsync<object>("/api/v1/agent/emergency/redeem", b, readBody: false);
+        var (ok, _, err) = await PostAsync<object>(AgentApi.EmergencyRedeem, b, readBody: false);
         return (ok, err is not null && !IsAuthError(err));
     }
 
