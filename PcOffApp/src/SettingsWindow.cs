@@ -243,8 +243,8 @@ internal sealed class SettingsWindow : Window
 
         // Picking is limited to today through 60 days ahead, so past dates cannot be chosen from
         // the calendar.
-        var latest = DateTime.Today;
-        var pick = new CalendarDatePicker { SelectedDate = _excDate, DisplayDateStart = latest, DisplayDateEnd = latest.AddDays(60), PlaceholderText = L.T("날짜", "Date"), Width = 150, IsEnabled = can, FontFamily = Palette.Font };
+        var today = DateTime.Today;
+        var pick = new CalendarDatePicker { SelectedDate = _excDate, DisplayDateStart = today, DisplayDateEnd = today.AddDays(AppSettings.ExceptionDaysAhead), PlaceholderText = L.T("날짜", "Date"), Width = 150, IsEnabled = can, FontFamily = Palette.Font };
         pick.SelectedDateChanged += (_, _) => _excDate = pick.SelectedDate;
 
         // The time box only matters for a locking exception. It is disabled whenever "No lock" is
@@ -268,7 +268,7 @@ internal sealed class SettingsWindow : Window
             // and redraws with the message in red.
             if (_excDate is not { } date)
             {
-                Show((L.T("날짜를 골라 주세요", "Pick a date"), (string?)null));
+                Show((L.T("날짜를 골라 주세요", "Pick a date"), null));
                 return;
             }
             TimeOnly? t = null;
@@ -278,7 +278,7 @@ internal sealed class SettingsWindow : Window
                 // rejected and "09:00" passes.
                 if (!TimeOnly.TryParseExact(_excTime.Trim(), "HH:mm", out var parsed))
                 {
-                    Show((L.T("시각은 21:00 처럼 24시간 형식으로", "Enter the time like 21:00"), (string?)null));
+                    Show((L.T("시각은 21:00 처럼 24시간 형식으로", "Enter the time like 21:00"), null));
                     return;
                 }
                 t = parsed;
