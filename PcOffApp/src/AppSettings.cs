@@ -92,9 +92,7 @@ internal sealed class AppSettings
         if (!TimeOnly.TryParseExact(EndTime, "HH:mm", out _)) EndTime = "18:00";
         if (!WarningPresets.Contains(Warnings)) Warnings = WarningPresets[0];
         if (!PerDayChoices.Contains(ExtPerDay)) ExtPerDay = 2;
-        // ExceptionDaysAhead is 60, which is also a valid MaxChoices entry, so an out-of-range
-        // value becomes 60 minutes.
-        if (!MaxChoices.Contains(ExtMaxMinutes)) ExtMaxMinutes = ExceptionDaysAhead;
+        if (!MaxChoices.Contains(ExtMaxMinutes)) ExtMaxMinutes = 60;
         var today = DateOnly.FromDateTime(DateTime.Now);
         // Keeps dates from yesterday up to 61 days ahead; for example, on 2 March it keeps 1 March
         // through 2 May.
