@@ -184,14 +184,14 @@ internal sealed class TrayPopup : Window
 
         _rule.Text = info.Rule;
         // The extended suffix is dropped once locked, since the chip then only says Locked.
-        string when2 = Palette.Label(d.State)
+        string chipText = Palette.Label(d.State)
             + (extended && d.State != AgentState.Locked ? L.T(" · 사용 연장", " · extended") : "");
         _chipSlot.Child = stopped is not null ? Ui.Chip(L.T("오늘은 그만", "Off today"), Palette.Ok, Palette.OkSoft)
             : d.State switch
             {
-                AgentState.Working => Ui.Chip(when2, Palette.Ok, Palette.OkSoft),
-                AgentState.Locked => Ui.Chip(when2, Palette.Danger, Palette.DangerSoft),
-                _ => Ui.Chip(when2, Palette.Warn, Palette.WarnSoft),
+                AgentState.Working => Ui.Chip(chipText, Palette.Ok, Palette.OkSoft),
+                AgentState.Locked => Ui.Chip(chipText, Palette.Danger, Palette.DangerSoft),
+                _ => Ui.Chip(chipText, Palette.Warn, Palette.WarnSoft),
             };
         _stats.Children.Clear();
         _stats.Children.Add(Ui.Stat(info.StatName, info.StatValue, null));
@@ -210,16 +210,16 @@ internal sealed class TrayPopup : Window
 
     /// <summary>A two-column row: the action on the left, a short hint on the
     /// right. A click closes the popup, then runs the action.</summary>
-    private Button MenuRow(string text, string k, System.Action a)
+    private Button MenuRow(string text, string hint, System.Action a)
     {
         // The hint column is Auto-sized and the action takes the rest, so long hints squeeze the
         // action text, not the hint.
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         grid.Children.Add(Ui.Text(text, 14));
-        var kLabel = Ui.Text(k, 12, FontWeight.Normal, Palette.B(Palette.Off));
-        kLabel.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
-        Grid.SetColumn(kLabel, 1);
-        grid.Children.Add(kLabel);
+        var hintLabel = Ui.Text(hint, 12, FontWeight.Normal, Palette.B(Palette.Off));
+        hintLabel.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+        Grid.SetColumn(hintLabel, 1);
+        grid.Children.Add(hintLabel);
 
         var b = new Button { Content = grid, Background = Avalonia.Media.Brushes.Transparent,
             BorderThickness = new Thickness(0),
