@@ -71,10 +71,10 @@ public sealed class FinalWarningGuard
             // The user is promised at most steps.Final, or less if less was left before. With 3
             // min left earlier and Final at 5 min, this gives 3 min.
             var knew = prevRemaining < steps.Final ? prevRemaining : steps.Final;
-            var now2 = d.State == AgentState.Locked ? TimeSpan.Zero : d.Remaining;
+            var left = d.State == AgentState.Locked ? TimeSpan.Zero : d.Remaining;
             // A hold starts only when the new remaining time drops below what the user was last
             // shown.
-            if (knew > TimeSpan.Zero && now2 < knew)
+            if (knew > TimeSpan.Zero && left < knew)
             {
                 _holdUntil = now + knew;
                 return new(AgentState.WarningFinal, knew, _holdUntil);
