@@ -170,18 +170,17 @@ internal static class Ui
         left.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
         stat.Children.Add(left);
 
-        var goBtn = Btn("", true, () => { }); // Text set by ReExtendUi
+        var goBtn = Btn("", true, () => { }); // Text set by Refresh
         goBtn.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center;
-        foreach (var dur in p.Choices)
+        foreach (var v in p.Choices)
         {
-            var v = dur;
             // Durations under five minutes are tagged as demo only in demo mode. For example, 30 s
             // shows "30 s (demo)".
             var b = Btn(Span(v) + ((p.IsDemo && v < TimeSpan.FromMinutes(5)) ? L.T("(시연)", " (demo)") : ""), false, () => { }, dark);
             b.Margin = new Avalonia.Thickness(0, 0, 6, 6);
             b.MinWidth = 64; b.Padding = new Avalonia.Thickness(10, 6); b.FontSize = 13;
             b.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center; // 버튼 안에서 글자만 가운데로
-            b.Click += (_, _) => { selected = v; ReExtendUi(); onPicked?.Invoke(); };
+            b.Click += (_, _) => { selected = v; Refresh(); onPicked?.Invoke(); };
             buttons.Add((b, v)); buttonsHost.Children.Add(b);
         }
 
@@ -196,7 +195,7 @@ internal static class Ui
 
         // Runs once before returning so the highlight, end-time preview, note and button text
         // exist before the first click. The go button is created with empty content.
-        ReExtendUi();
+        Refresh();
         panel.Children.Add(buttonsHost);
         panel.Children.Add(stat);
         if (guard) Arm(goBtn);
@@ -204,7 +203,7 @@ internal static class Ui
 
         // Recolours every duration button on each pick, using the lock-screen palette when dark
         // and the normal segmented style otherwise.
-        void ReExtendUi()
+        void Refresh()
         {
             foreach (var (b, v) in buttons)
             {
