@@ -45,7 +45,7 @@ internal sealed class OverlayHost(Agent agent)
         }
     }
 
-    /// T2: 모든 모니터를 10초 덮는다.
+    /// 덮개 시험: 모든 모니터를 10초 덮는다.
     public void CoverTest()
     {
         Cover("T2 시험");

@@ -1,7 +1,7 @@
 namespace PcOff.Core;
 
 /// <summary>
-/// The agent's API for the demo slice. Everything the agent talks to is named
+/// The agent's API. Everything the agent talks to is named
 /// here, so moving from this local server to the real hosted backend later is a
 /// single-place change rather than a hunt through the agent code.
 /// </summary>
